@@ -1,0 +1,48 @@
+namespace ComponentPro.Net
+{
+    /// <summary>
+    /// Proxy settings for a connection. With no Server set, connections go directly.
+    /// </summary>
+    public class WebProxyEx : c_X
+    {
+        private string _server = "";
+
+        public string Server
+        {
+            get { return _server; }
+            set { _server = value ?? ""; }
+        }
+
+        public int Port { get; set; }
+        public string UserName { get; set; }
+        public string Password { get; set; }
+        public string Domain { get; set; }
+        public ProxyType ProxyType { get; set; }
+        public ProxyAuthenticationMethod AuthenticationMethod { get; set; }
+
+        internal override c_Y c_MVB()
+        {
+            return new c_YA();
+        }
+
+        public override string ToString()
+        {
+            return _server.Length == 0 ? "NONE" : string.Format("{0} {1}:{2}", ProxyType, _server, Port);
+        }
+    }
+
+    /// <summary>The kind of proxy server.</summary>
+    public enum ProxyType
+    {
+        None,
+        Socks4,
+        Socks5,
+        HttpConnect
+    }
+
+    /// <summary>How a proxy server is logged in to.</summary>
+    public enum ProxyAuthenticationMethod
+    {
+        Basic
+    }
+}

@@ -1,0 +1,10 @@
+namespace ComponentPro.Net
+{
+    /// <summary>
+    /// The base of the proxy settings: it makes the socket a channel connects with.
+    /// </summary>
+    public abstract class c_X
+    {
+        internal abstract c_Y c_MVB();
+    }
+}

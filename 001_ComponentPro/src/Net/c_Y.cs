@@ -1,0 +1,41 @@
+using System.Net.Sockets;
+
+namespace ComponentPro.Net
+{
+    /// <summary>
+    /// A connected byte socket that the protocol channels use.
+    /// </summary>
+    internal abstract class c_Y
+    {
+        /// <summary>The time-out in milliseconds for connecting; -1 waits forever.</summary>
+        public int c_MWB { get; set; }
+
+        /// <summary>Connects to the host and port.</summary>
+        public abstract void c_PVB(string host, int port);
+
+        /// <summary>True when data can be read without waiting.</summary>
+        public abstract bool c_NWB { get; }
+
+        /// <summary>The socket's state.</summary>
+        public abstract c_W c_LVB();
+
+        /// <summary>Waits up to microSeconds for the socket to be ready in the given mode.</summary>
+        public abstract bool c_NVB(int microSeconds, SelectMode mode);
+
+        /// <summary>Receives bytes; 0 when the peer has closed.</summary>
+        public abstract int c_FWB(byte[] buffer, int offset, int count, SocketFlags flags);
+
+        /// <summary>Sends bytes.</summary>
+        public abstract int c_DWB(byte[] buffer, int offset, int count, SocketFlags flags);
+
+        /// <summary>Closes the socket.</summary>
+        public abstract void c_JWB();
+    }
+
+    /// <summary>The state of a socket.</summary>
+    internal enum c_W
+    {
+        Connected,
+        Closed
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// The local test servers (started by tests/servers.sh) and the test user.
+/// </summary>
+static class Local
+{
+    public const string Host = "127.0.0.1";
+    public const string User = "tester";
+    public const string Password = "tester-pass";
+    public const string KeyPassphrase = "key-pass";
+
+    public static readonly string Dir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../"));
+    public static readonly string KeyPath = Path.Combine(Dir, "run/id_rsa");
+
+    /// <summary>
+    /// Runs a program's Main with the console redirected: input typed in, everything it prints returned.
+    /// </summary>
+    public static string Run(Action main, string input)
+    {
+        TextReader oldIn = Console.In;
+        TextWriter oldOut = Console.Out;
+        StringWriter output = new StringWriter();
+        Console.SetIn(new StringReader(input));
+        Console.SetOut(output);
+        try
+        {
+            main();
+        }
+        finally
+        {
+            Console.SetIn(oldIn);
+            Console.SetOut(oldOut);
+        }
+        return output.ToString();
+    }
+}

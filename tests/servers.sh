@@ -1,0 +1,68 @@
+#!/bin/bash
+# Starts the local test servers on 127.0.0.1: sshd (22, 991), vsftpd (21 explicit TLS, 990 implicit TLS,
+# 2121 plain) and telnetd (23, through socat). Servers already running are left as they are.
+set -e
+dir=$(cd "$(dirname "$0")" && pwd)/run
+mkdir -p "$dir" /run/sshd /var/run/vsftpd/empty
+cd "$dir"
+
+id tester >/dev/null 2>&1 || useradd -m -s /bin/bash tester
+echo 'tester:tester-pass' | chpasswd
+
+[ -f id_rsa ] || ssh-keygen -q -t rsa -b 2048 -m PEM -N key-pass -C tester -f id_rsa
+mkdir -p ~tester/.ssh
+cp id_rsa.pub ~tester/.ssh/authorized_keys
+chown -R tester: ~tester/.ssh
+chmod 700 ~tester/.ssh
+
+[ -f ssh_host_rsa_key ] || ssh-keygen -q -t rsa -b 2048 -N '' -f ssh_host_rsa_key
+cat > sshd_config <<CONF
+Port 22
+Port 991
+ListenAddress 127.0.0.1
+HostKey $dir/ssh_host_rsa_key
+PasswordAuthentication yes
+KbdInteractiveAuthentication no
+UsePAM yes
+Subsystem sftp internal-sftp
+PidFile $dir/sshd.pid
+CONF
+if ! [ -f sshd.pid ] || ! kill -0 "$(cat sshd.pid)" 2>/dev/null; then /usr/sbin/sshd -f "$dir/sshd_config"; fi
+
+[ -f ftp.pem ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 \
+  -keyout ftp.key -out ftp.pem 2>/dev/null
+for port in 21 990 2121; do
+  tls=YES; implicit=NO
+  [ $port = 990 ] && implicit=YES
+  [ $port = 2121 ] && tls=NO
+  cat > vsftpd-$port.conf <<CONF
+listen=YES
+listen_address=127.0.0.1
+listen_port=$port
+local_enable=YES
+write_enable=YES
+local_umask=022
+pam_service_name=vsftpd
+pasv_min_port=40000
+pasv_max_port=40100
+seccomp_sandbox=NO
+background=YES
+ssl_enable=$tls
+implicit_ssl=$implicit
+rsa_cert_file=$dir/ftp.pem
+rsa_private_key_file=$dir/ftp.key
+force_local_logins_ssl=NO
+force_local_data_ssl=NO
+require_ssl_reuse=NO
+CONF
+  pgrep -f "vsftpd $dir/vsftpd-$port.conf" >/dev/null || /usr/sbin/vsftpd "$dir/vsftpd-$port.conf"
+done
+
+pgrep -f "TCP-LISTEN:23," >/dev/null || \
+  setsid socat TCP-LISTEN:23,bind=127.0.0.1,reuseaddr,fork EXEC:/usr/sbin/telnetd,nofork >/dev/null 2>&1 < /dev/null &
+
+for port in 22 991 21 990 2121 23; do
+  n=0
+  until (echo > /dev/tcp/127.0.0.1/$port) 2>/dev/null || [ $n -ge 50 ]; do sleep 0.1; n=$((n + 1)); done
+done
+echo "servers ready"

@@ -27,7 +27,8 @@ UsePAM yes
 Subsystem sftp internal-sftp
 PidFile $dir/sshd.pid
 CONF
-if ! [ -f sshd.pid ] || ! kill -0 "$(cat sshd.pid)" 2>/dev/null; then /usr/sbin/sshd -f "$dir/sshd_config"; fi
+up() { (echo > /dev/tcp/127.0.0.1/$1) 2>/dev/null; }
+up 22 || /usr/sbin/sshd -f "$dir/sshd_config"
 
 [ -f ftp.pem ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 \
   -keyout ftp.key -out ftp.pem 2>/dev/null
@@ -55,14 +56,13 @@ force_local_logins_ssl=NO
 force_local_data_ssl=NO
 require_ssl_reuse=NO
 CONF
-  pgrep -f "vsftpd $dir/vsftpd-$port.conf" >/dev/null || /usr/sbin/vsftpd "$dir/vsftpd-$port.conf"
+  up $port || /usr/sbin/vsftpd "$dir/vsftpd-$port.conf"
 done
 
-pgrep -f "TCP-LISTEN:23," >/dev/null || \
-  setsid socat TCP-LISTEN:23,bind=127.0.0.1,reuseaddr,fork EXEC:/usr/sbin/telnetd,nofork >/dev/null 2>&1 < /dev/null &
+up 23 || setsid socat TCP-LISTEN:23,bind=127.0.0.1,reuseaddr,fork EXEC:/usr/sbin/telnetd,nofork >/dev/null 2>&1 < /dev/null &
 
 for port in 22 991 21 990 2121 23; do
   n=0
-  until (echo > /dev/tcp/127.0.0.1/$port) 2>/dev/null || [ $n -ge 50 ]; do sleep 0.1; n=$((n + 1)); done
+  until up $port || [ $n -ge 50 ]; do sleep 0.1; n=$((n + 1)); done
 done
 echo "servers ready"

@@ -3,7 +3,7 @@
 set -e
 cd "$(dirname "$0")/.."
 need=""
-for p in mono-devel xvfb xauth openssh-server vsftpd inetutils-telnetd socat; do
+for p in mono-devel xvfb xauth openssh-server vsftpd inetutils-telnetd socat tinyproxy dante-server; do
   dpkg -s $p >/dev/null 2>&1 || need="$need $p"
 done
 if [ -n "$need" ]; then

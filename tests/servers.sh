@@ -1,6 +1,7 @@
 #!/bin/bash
 # Starts the local test servers on 127.0.0.1: sshd (22, 991), vsftpd (21 explicit TLS, 990 implicit TLS,
-# 2121 plain) and telnetd (23, through socat). Servers already running are left as they are.
+# 2121 plain), telnetd (23, through socat), tinyproxy (8888) and danted (1080). Servers already running
+# are left as they are.
 set -e
 dir=$(cd "$(dirname "$0")" && pwd)/run
 mkdir -p "$dir" /run/sshd /var/run/vsftpd/empty
@@ -61,7 +62,33 @@ done
 
 up 23 || setsid socat TCP-LISTEN:23,bind=127.0.0.1,reuseaddr,fork EXEC:/usr/sbin/telnetd,nofork >/dev/null 2>&1 < /dev/null &
 
-for port in 22 991 21 990 2121 23; do
+# Proxies for the proxy settings: tinyproxy (HTTP CONNECT, basic login) and danted (SOCKS4 and SOCKS5,
+# the test user's login or none).
+cat > tinyproxy.conf <<CONF
+Port 8888
+Listen 127.0.0.1
+Allow 127.0.0.1
+BasicAuth tester tester-pass
+User nobody
+Group nogroup
+PidFile "$dir/tinyproxy.pid"
+LogFile "$dir/tinyproxy.log"
+CONF
+up 8888 || tinyproxy -c "$dir/tinyproxy.conf"
+cat > danted.conf <<CONF
+logoutput: $dir/danted.log
+internal: 127.0.0.1 port = 1080
+external: 127.0.0.1
+clientmethod: none
+socksmethod: username none
+user.privileged: root
+user.unprivileged: nobody
+client pass { from: 127.0.0.0/8 to: 0.0.0.0/0 }
+socks pass { from: 127.0.0.0/8 to: 0.0.0.0/0 }
+CONF
+up 1080 || danted -D -f "$dir/danted.conf" -p "$dir/danted.pid"
+
+for port in 22 991 21 990 2121 23 8888 1080; do
   n=0
   until up $port || [ $n -ge 50 ]; do sleep 0.1; n=$((n + 1)); done
 done

@@ -1,7 +1,7 @@
 namespace ComponentPro.Net
 {
     /// <summary>
-    /// Proxy settings for a connection. With no Server set, connections go directly.
+    /// Proxy settings for a connection. With no Server set (or ProxyType None), connections go directly.
     /// </summary>
     public class WebProxyEx : c_X
     {
@@ -22,7 +22,7 @@ namespace ComponentPro.Net
 
         internal override c_Y c_MVB()
         {
-            return new c_YA();
+            return _server.Length == 0 || ProxyType == ProxyType.None ? new c_YA() : new c_YA(this);
         }
 
         public override string ToString()

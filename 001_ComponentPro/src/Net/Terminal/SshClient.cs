@@ -10,7 +10,7 @@ namespace ComponentPro.Net.Terminal
     /// <summary>
     /// An SSH client: connects to a server, logs in and opens shells.
     /// </summary>
-    public class SshClient
+    public class SshClient : ITerminalClient
     {
         private string _serverName;
         private int _serverPort;
@@ -139,6 +139,11 @@ namespace ComponentPro.Net.Terminal
             _channel = new SshShellChannel(
                 _ssh.CreateShellStream(terminalName, (uint)columns, (uint)rows, 0, 0, 65536, modes), columns, rows);
             return _channel;
+        }
+
+        TerminalShell ITerminalClient.OpenShell(string terminalName, int columns, int rows, bool localEcho)
+        {
+            return new TerminalShell(OpenChannel(terminalName, columns, rows, !localEcho), this);
         }
 
         /// <summary>

@@ -5,7 +5,7 @@ namespace ComponentPro.Net.Terminal
     /// <summary>
     /// A telnet client: the server, the time-out and the proxy its connections use.
     /// </summary>
-    internal class TelnetClient
+    internal class TelnetClient : ITerminalClient
     {
         private c_X _proxy;
 
@@ -31,7 +31,7 @@ namespace ComponentPro.Net.Terminal
         }
 
         /// <summary>Connects and opens a shell for a terminal of the given type and size.</summary>
-        internal TerminalShell OpenShell(string terminalName, int columns, int rows, bool localEcho)
+        public TerminalShell OpenShell(string terminalName, int columns, int rows, bool localEcho)
         {
             c_MSA settings = new c_MSA();
             settings.c_HZU = terminalName;

@@ -23,6 +23,7 @@ Port 991
 ListenAddress 127.0.0.1
 HostKey $dir/ssh_host_rsa_key
 PasswordAuthentication yes
+MaxStartups 100
 KbdInteractiveAuthentication no
 UsePAM yes
 Subsystem sftp internal-sftp

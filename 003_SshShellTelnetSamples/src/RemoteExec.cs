@@ -125,6 +125,8 @@ namespace SshShellTelnetSamples
 
 		private void btnSend_Click(object sender, EventArgs e)
 		{
+			// Under Mono the Enter key moves the focus to the Send button; give it back.
+			txtCommand.Focus();
 			WriteCommand(txtCommand.Text);
 		}
 
@@ -345,6 +347,8 @@ namespace SshShellTelnetSamples
             // Send stays disabled until WriteCommandCompleted reads the output, so only one
             // command runs at a time.
             btnSend.Enabled = false;
+            // The shell took the client's time-out when it was made; Settings may have changed it since.
+            shell.Timeout = client.Timeout;
             shell.WriteCommandAsync(command);
 		}
 

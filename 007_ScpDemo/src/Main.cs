@@ -8,6 +8,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using ComponentPro.Diagnostics;
+using FtpSftpSamples;
 
 namespace ScpDemo {
     public class Main : Form {

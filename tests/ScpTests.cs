@@ -135,7 +135,7 @@ public class ScpTests : IDisposable
         Login.Password = "";
         _answer = dialog =>
         {
-            if (dialog is PasswordPrompt)
+            if (dialog.GetType().Name == "PasswordPrompt")
                 dialog.Controls.OfType<TextBox>().Single().Text = Local.KeyPassphrase;
             return DialogResult.OK;
         };

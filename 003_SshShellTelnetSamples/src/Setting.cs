@@ -9,8 +9,8 @@ namespace SshShellTelnetSamples
     {
         public Setting(SettingInfo settings)
         {
-            var nudTimeout = Login.AddField(this, "Timeout (seconds):", new NumericUpDown { Minimum = 1, Maximum = 3600, Value = settings.Timeout });
-            Login.AddButtons(this, "Settings", delegate { settings.Timeout = (int)nudTimeout.Value; });
+            var nudTimeout = Dialog.AddField(this, "Timeout (seconds):", new NumericUpDown { Minimum = 1, Maximum = 3600, Value = settings.Timeout });
+            Dialog.AddButtons(this, "Settings", delegate { settings.Timeout = (int)nudTimeout.Value; });
         }
     }
 }

@@ -9,6 +9,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using ComponentPro.Diagnostics;
 using FtpSftpSamples;
+using SshShellTelnetSamples;
 
 namespace ScpDemo {
     public class Main : Form {

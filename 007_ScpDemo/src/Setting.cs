@@ -1,4 +1,5 @@
 using System.Windows.Forms;
+using SshShellTelnetSamples;
 
 namespace ScpDemo
 {
@@ -10,10 +11,10 @@ namespace ScpDemo
     {
         public Setting(SettingInfo settings)
         {
-            var nudTimeout = Login.AddField(this, "Timeout (seconds):", new NumericUpDown { Minimum = 1, Maximum = 3600, Value = settings.Timeout });
-            var nudRetries = Login.AddField(this, "Reconnection retries:", new NumericUpDown { Maximum = 100, Value = settings.ReconnectionMaxRetries });
-            var nudDelay = Login.AddField(this, "Retry delay (ms):", new NumericUpDown { Maximum = 600000, Increment = 1000, Value = settings.ReconnectionFailureDelay });
-            Login.AddButtons(this, "Settings", delegate
+            var nudTimeout = Dialog.AddField(this, "Timeout (seconds):", new NumericUpDown { Minimum = 1, Maximum = 3600, Value = settings.Timeout });
+            var nudRetries = Dialog.AddField(this, "Reconnection retries:", new NumericUpDown { Maximum = 100, Value = settings.ReconnectionMaxRetries });
+            var nudDelay = Dialog.AddField(this, "Retry delay (ms):", new NumericUpDown { Maximum = 600000, Increment = 1000, Value = settings.ReconnectionFailureDelay });
+            Dialog.AddButtons(this, "Settings", delegate
             {
                 settings.Timeout = (int)nudTimeout.Value;
                 settings.ReconnectionMaxRetries = (int)nudRetries.Value;

@@ -1,4 +1,5 @@
 using System.Windows.Forms;
+using SshShellTelnetSamples;
 
 namespace ScpDemo
 {
@@ -11,10 +12,10 @@ namespace ScpDemo
 
         public UnknownHostKey(string server, int port, string hostKey)
         {
-            Login.AddField(this, "Server:", new Label { Text = server + ":" + port });
-            Login.AddField(this, "Host key:", new TextBox { Text = hostKey, ReadOnly = true });
-            chkAlwaysAccept = Login.AddField(this, "", new CheckBox { Text = "Always accept this key" });
-            Login.AddButtons(this, "Accept the unknown host key?", null);
+            Dialog.AddField(this, "Server:", new Label { Text = server + ":" + port });
+            Dialog.AddField(this, "Host key:", new TextBox { Text = hostKey, ReadOnly = true });
+            chkAlwaysAccept = Dialog.AddField(this, "", new CheckBox { Text = "Always accept this key" });
+            Dialog.AddButtons(this, "Accept the unknown host key?", null);
         }
 
         /// <summary>Accept the key without asking again while the program runs.</summary>

@@ -11,8 +11,8 @@ namespace SshShellTelnetSamples
 
         public PasswordPrompt()
         {
-            txtPassword = Login.AddField(this, "Key passphrase:", new TextBox { UseSystemPasswordChar = true });
-            Login.AddButtons(this, "Private Key", null);
+            txtPassword = Dialog.AddField(this, "Key passphrase:", new TextBox { UseSystemPasswordChar = true });
+            Dialog.AddButtons(this, "Private Key", null);
         }
 
         public string Password

@@ -21,7 +21,7 @@ namespace ComponentPro.Net.Terminal
     /// <summary>The sequences the function keys and the editing keys send.</summary>
     public enum TerminalKeysMode
     {
-        /// <summary>ESC [ n ~; with Shift, Alt or Ctrl held, ESC [ n ; m ~.</summary>
+        /// <summary>ESC [ n ~; with Shift or Ctrl held, ESC [ n ; m ~.</summary>
         EscNumberWithControlKeys,
         /// <summary>ESC [ n ~.</summary>
         EscNumber,

@@ -291,7 +291,7 @@ namespace SshShellTelnetSamples
 		{
 			// The form has a fixed border, so the window is resized to fit the columns and rows
 			// the remote side asks for.
-			ClientSize = tc.GetSize(e.Columns, e.Rows);
+			ClientSize = tc.GetSize(e.Columns, e.Rows) + (ClientSize - tc.Size);
 			tc.SetSize(e.Columns, e.Rows);
 		}
 

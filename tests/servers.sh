@@ -32,6 +32,7 @@ up 22 || /usr/sbin/sshd -f "$dir/sshd_config"
 
 [ -f ftp.pem ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=127.0.0.1 \
   -keyout ftp.key -out ftp.pem 2>/dev/null
+# strict_ssl_read_eof=NO: Mono's TLS ends an upload without close_notify, which vsftpd would refuse (426).
 for port in 21 990 2121; do
   tls=YES; implicit=NO
   [ $port = 990 ] && implicit=YES
@@ -55,6 +56,7 @@ rsa_private_key_file=$dir/ftp.key
 force_local_logins_ssl=NO
 force_local_data_ssl=NO
 require_ssl_reuse=NO
+strict_ssl_read_eof=NO
 CONF
   up $port || /usr/sbin/vsftpd "$dir/vsftpd-$port.conf"
 done

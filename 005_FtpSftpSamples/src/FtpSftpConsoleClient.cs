@@ -1418,7 +1418,8 @@ namespace FtpSftpSamples
                 catch (Exception ex)
                 {
                     var ftpEx = ex as FtpException;
-                    ConsoleUtil.WriteError(ex.Message);
+                    // Before open and after close there is no client: its commands end here.
+                    ConsoleUtil.WriteError(_client == null ? "Not connected." : ex.Message);
                     // Only an FtpException whose status is not an abort and whose message starts
                     // with "not supported" drops the connection. Any other failure only prints its
                     // message.

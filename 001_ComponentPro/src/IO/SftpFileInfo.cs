@@ -1,5 +1,3 @@
-using System;
-
 namespace ComponentPro.IO
 {
     /// <summary>
@@ -8,7 +6,7 @@ namespace ComponentPro.IO
     public class SftpFileInfo : AbstractFileInfo
     {
         /// <summary>The entry's mode bits, without the file type: (int)Permissions is the mode.</summary>
-        public SftpFilePermissions Permissions { get; internal set; }
+        public FtpFilePermissions Permissions { get; internal set; }
     }
 
     /// <summary>
@@ -16,26 +14,5 @@ namespace ComponentPro.IO
     /// </summary>
     public class SftpFileInfoCollection : FileInfoCollection
     {
-    }
-
-    /// <summary>
-    /// The mode bits of a file.
-    /// </summary>
-    [Flags]
-    public enum SftpFilePermissions
-    {
-        None = 0,
-        OthersExecute = 1,
-        OthersWrite = 2,
-        OthersRead = 4,
-        GroupExecute = 8,
-        GroupWrite = 16,
-        GroupRead = 32,
-        OwnerExecute = 64,
-        OwnerWrite = 128,
-        OwnerRead = 256,
-        Sticky = 512,
-        SetGroupId = 1024,
-        SetUserId = 2048
     }
 }

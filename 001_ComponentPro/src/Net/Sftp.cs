@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using ComponentPro.Diagnostics;
 using ComponentPro.IO;
+using ComponentPro.Security;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 using Renci.SshNet.Sftp;
@@ -11,24 +13,18 @@ namespace ComponentPro.Net
 {
     /// <summary>
     /// An SFTP client over SSH.NET: connects to a server, logs in and works with its files. What it
-    /// does goes to XTrace.
+    /// does goes to XTrace; each request and its result also to CommandResponse.
     /// </summary>
-    public class Sftp
+    public class Sftp : RemoteFileSystem, IRemoteFileSystem
     {
         private string _serverName;
         private int _serverPort;
         private SftpClient _sftp;
 
-        public Sftp()
+        public RemoteFileSystemState State
         {
-            Timeout = 15000;
+            get { return _serverName == null ? RemoteFileSystemState.NotConnected : _sftp == null ? RemoteFileSystemState.Connected : RemoteFileSystemState.Ready; }
         }
-
-        /// <summary>
-        /// The time-out in milliseconds for connecting, logging in and each request; 0 or less waits
-        /// without limit.
-        /// </summary>
-        public int Timeout { get; set; }
 
         /// <summary>Occurs for each entry while ListDirectory runs.</summary>
         public event SftpListItemReceivedEventHandler ListItemReceived;
@@ -72,6 +68,8 @@ namespace ComponentPro.Net
             }
             if (Timeout > 0)
                 sftp.OperationTimeout = TimeSpan.FromMilliseconds(Timeout);
+            if (_sftp != null)
+                _sftp.Dispose();
             _sftp = sftp;
             Trace("Authenticated as {0}", userName);
         }
@@ -84,23 +82,96 @@ namespace ComponentPro.Net
             Request("CD " + path, () => { _sftp.ChangeDirectory(path); return 0; });
         }
 
+        public string GetCurrentDirectory()
+        {
+            return Request("PWD", () => _sftp.WorkingDirectory);
+        }
+
+        public override void CreateDirectory(string path)
+        {
+            Request("MKDIR " + path, () => { _sftp.CreateDirectory(path); return 0; });
+        }
+
+        public void Rename(string oldPath, string newPath)
+        {
+            Request("RENAME " + oldPath + " " + newPath, () => { _sftp.RenameFile(oldPath, newPath); return 0; });
+        }
+
+        public override void DeleteFile(string path)
+        {
+            Request("RM " + path, () => { _sftp.DeleteFile(path); return 0; });
+        }
+
+        public override void DeleteDirectory(string path)
+        {
+            Request("RMDIR " + path, () => { _sftp.DeleteDirectory(path); return 0; });
+        }
+
         /// <summary>
         /// Lists the current remote directory, "." and ".." included when the server sends them;
         /// raises ListItemReceived for each entry.
         /// </summary>
         public FileInfoCollection ListDirectory()
         {
-            string path = _sftp == null ? null : _sftp.WorkingDirectory;
+            return List(GetCurrentDirectory(), true);
+        }
+
+        internal override FileInfoCollection List(string path)
+        {
+            return List(path.Length == 0 ? "." : path, false);
+        }
+
+        private FileInfoCollection List(string path, bool all)
+        {
             SftpFileInfoCollection files = new SftpFileInfoCollection();
             foreach (ISftpFile file in Request("LIST " + path, () => _sftp.ListDirectory(path)))
             {
+                if (!all && (file.Name == "." || file.Name == ".."))
+                    continue;
                 SftpFileInfo info = ToFileInfo(file);
                 files.Add(info);
                 SftpListItemReceivedEventHandler handler = ListItemReceived;
-                if (handler != null)
+                if (all && handler != null)
                     handler(this, new SftpListItemReceivedEventArgs(info));
             }
             return files;
+        }
+
+        internal override long GetLength(string path)
+        {
+            return Request("STAT " + path, () => _sftp.Exists(path) ? _sftp.GetAttributes(path).Size : -1);
+        }
+
+        internal override DateTime GetLastWriteTime(string path)
+        {
+            return Request("STAT " + path, () => _sftp.GetLastWriteTime(path));
+        }
+
+        internal override Stream OpenRead(string path, long offset)
+        {
+            return Request("GET " + path, () => new ReadStream(_sftp.Open(FullPath(path), FileMode.Open, FileAccess.Read), Session, offset));
+        }
+
+        internal override Stream OpenWrite(string path, long offset)
+        {
+            return Request("PUT " + path, () => Seek(_sftp.Open(FullPath(path), offset > 0 ? FileMode.OpenOrCreate : FileMode.Create, FileAccess.Write), offset));
+        }
+
+        /// <summary>SSH.NET opens files relative to the login directory, not to the current one.</summary>
+        private string FullPath(string path)
+        {
+            return path.StartsWith("/") ? path : FileSystemPath.Combine(_sftp.WorkingDirectory, path);
+        }
+
+        private static Stream Seek(Stream stream, long offset)
+        {
+            stream.Seek(offset, SeekOrigin.Begin);
+            return stream;
+        }
+
+        void IRemoteFileSystem.Connect(string serverName, int serverPort, SecurityMode securityMode)
+        {
+            Connect(serverName, serverPort);
         }
 
         /// <summary>
@@ -135,7 +206,7 @@ namespace ComponentPro.Net
             info.LastWriteTime = file.LastWriteTime;
             info.IsDirectory = file.IsDirectory;
             info.IsSymlink = file.IsSymbolicLink;
-            info.Permissions = (SftpFilePermissions)mode;
+            info.Permissions = (FtpFilePermissions)mode;
             if (file.IsSymbolicLink)
                 info.SymlinkPath = ReadLink(file.FullName);
             return info;
@@ -147,10 +218,16 @@ namespace ComponentPro.Net
         /// </summary>
         private string ReadLink(string path)
         {
-            object session = typeof(SftpClient).GetProperty("SftpSession", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_sftp, null);
+            object session = Session;
             KeyValuePair<string, SftpFileAttributes>[] names = (KeyValuePair<string, SftpFileAttributes>[])session.GetType()
                 .GetMethod("RequestReadLink", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(session, new object[] { path, true });
             return names == null ? null : names[0].Key;
+        }
+
+        /// <summary>SSH.NET's SFTP session, which makes the requests SSH.NET keeps internal.</summary>
+        private object Session
+        {
+            get { return typeof(SftpClient).GetProperty("SftpSession", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_sftp, null); }
         }
 
         /// <summary>
@@ -160,7 +237,7 @@ namespace ComponentPro.Net
         {
             if (_sftp == null)
                 throw new InvalidOperationException("Not authenticated.");
-            Trace("> {0}", command);
+            OnCommandResponse(command, null);
             T result;
             try
             {
@@ -168,16 +245,62 @@ namespace ComponentPro.Net
             }
             catch (Exception ex)
             {
-                Trace("< {0}", ex.Message);
+                OnCommandResponse(null, ex.Message);
                 throw;
             }
-            Trace("< OK");
+            OnCommandResponse(null, "OK");
             return result;
         }
 
         private void Trace(string format, params object[] args)
         {
             XTrace.WriteLine(this, TraceEventType.Information, "Sftp", format, args);
+        }
+
+        /// <summary>
+        /// Reads a remote file one SSH_FXP_READ request at a time. SSH.NET's own stream keeps up to
+        /// 100 reads pending, and under Mono each holds a thread-pool thread while it waits, which
+        /// stalls a download for seconds at a time.
+        /// </summary>
+        private sealed class ReadStream : Stream
+        {
+            private readonly SftpFileStream _file;
+            private readonly object _session;
+            private readonly MethodInfo _read;
+            private ulong _offset;
+
+            public ReadStream(SftpFileStream file, object session, long offset)
+            {
+                _file = file;
+                _session = session;
+                _read = session.GetType().GetMethod("RequestRead", new Type[] { typeof(byte[]), typeof(ulong), typeof(uint) });
+                _offset = (ulong)offset;
+            }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                byte[] data = (byte[])_read.Invoke(_session, new object[] { _file.Handle, _offset, (uint)Math.Min(count, 32768) });
+                Array.Copy(data, 0, buffer, offset, data.Length);
+                _offset += (ulong)data.Length;
+                return data.Length;
+            }
+
+            protected override void Dispose(bool disposing)
+            {
+                if (disposing)
+                    _file.Dispose();
+                base.Dispose(disposing);
+            }
+
+            public override bool CanRead { get { return true; } }
+            public override bool CanSeek { get { return false; } }
+            public override bool CanWrite { get { return false; } }
+            public override long Length { get { throw new NotSupportedException(); } }
+            public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+            public override void Flush() { }
+            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+            public override void SetLength(long value) { throw new NotSupportedException(); }
+            public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
         }
     }
 

@@ -301,7 +301,7 @@ public class ScpTests : IDisposable
     public void ReconnectsWhenTheConnectionIsLostAndFailsForGoodWhenItCannot()
     {
         using (var relay = new Relay())
-        using (var scp = new Scp { ReconnectionMaxRetries = 2, ReconnectionFailureDelay = 100 })
+        using (var scp = new Scp(new System.ComponentModel.Container()) { ReconnectionMaxRetries = 2, ReconnectionFailureDelay = 100 })
         {
             int reconnects = 0;
             scp.Reconnecting += delegate { reconnects++; };

@@ -67,6 +67,7 @@ public class SshTerminalWindowTests
     /// <summary>Answers the file dialog with path (through Mono's dialog, by its own fields).</summary>
     private static void SaveAs(FileDialog dialog, string path)
     {
+        dialog.InitialDirectory = Path.GetDirectoryName(path);
         WhenShown("DialogForm", f =>
         {
             ((ComboBox)Field(dialog, "fileNameComboBox")).Text = path;

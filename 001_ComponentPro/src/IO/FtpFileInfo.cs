@@ -14,23 +14,11 @@ namespace ComponentPro.IO
     }
 
     /// <summary>
-    /// The mode bits of a file on an FTP or SFTP server.
+    /// The mode bits of a file on an FTP or SFTP server (as the number the server gives, like 0644).
     /// </summary>
     [Flags]
     public enum FtpFilePermissions
     {
-        None = 0,
-        OthersExecute = 1,
-        OthersWrite = 2,
-        OthersRead = 4,
-        GroupExecute = 8,
-        GroupWrite = 16,
-        GroupRead = 32,
-        OwnerExecute = 64,
-        OwnerWrite = 128,
-        OwnerRead = 256,
-        Sticky = 512,
-        SetGroupId = 1024,
-        SetUserId = 2048
+        None = 0
     }
 }

@@ -119,8 +119,7 @@ namespace ComponentPro.Net
         {
             Execute("CCC");
             // FluentFTP drops TLS from its control stream this way itself, but only right after login.
-            object stream = typeof(FluentFTP.Client.BaseClient.BaseFtpClient)
-                .GetField("m_stream", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_ftp);
+            FtpSocketStream stream = ((IInternalFtpClient)_ftp).GetBaseStream();
             typeof(FtpSocketStream).GetMethod("DeActivateEncryption", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(stream, null);
         }
 
@@ -216,9 +215,7 @@ namespace ComponentPro.Net
         /// <summary>Reads the server's reply that ends a transfer.</summary>
         internal override void EndTransfer()
         {
-            FtpReply reply = _ftp.GetReply();
-            if (!reply.Success)
-                throw new FtpException(reply.Code + " " + reply.Message, FtpExceptionStatus.ProtocolError);
+            Check(_ftp.GetReply());
         }
 
         private FtpDataType DataType
@@ -228,7 +225,12 @@ namespace ComponentPro.Net
 
         private void Execute(string command)
         {
-            FtpReply reply = Request(() => _ftp.Execute(command));
+            Check(Request(() => _ftp.Execute(command)));
+        }
+
+        /// <summary>A refusal from the server becomes an FtpException.</summary>
+        private static void Check(FtpReply reply)
+        {
             if (!reply.Success)
                 throw new FtpException(reply.Code + " " + reply.Message, FtpExceptionStatus.ProtocolError);
         }

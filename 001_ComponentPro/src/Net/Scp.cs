@@ -37,13 +37,9 @@ namespace ComponentPro.Net
         // Host key checks, handed from SSH.NET's thread to the caller's.
         private readonly BlockingCollection<Task> _calls = new BlockingCollection<Task>();
 
-        public Scp()
+        public Scp(IContainer container)
         {
             Timeout = 15000;
-        }
-
-        public Scp(IContainer container) : this()
-        {
             container.Add(this);
         }
 

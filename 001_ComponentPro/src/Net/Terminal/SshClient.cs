@@ -130,7 +130,7 @@ namespace ComponentPro.Net.Terminal
         /// <summary>
         /// Opens a shell channel with a terminal of the given type and size.
         /// </summary>
-        internal c_ERA OpenChannel(string terminalName, int columns, int rows, bool echo)
+        private c_ERA OpenChannel(string terminalName, int columns, int rows, bool echo)
         {
             if (_ssh == null)
                 throw new InvalidOperationException("Not authenticated.");

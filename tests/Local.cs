@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -37,5 +40,17 @@ static class Local
             Console.SetOut(oldOut);
         }
         return output.ToString();
+    }
+
+    /// <summary>Pumps the UI thread's messages until done, or fails after 20 s.</summary>
+    internal static void Pump(Func<bool> done)
+    {
+        Stopwatch watch = Stopwatch.StartNew();
+        while (!done())
+        {
+            Assert.True(watch.ElapsedMilliseconds < 20000, "timed out");
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
     }
 }

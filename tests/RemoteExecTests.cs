@@ -76,13 +76,6 @@ public class RemoteExecTests
         typeof(RemoteExec).GetMethod(handler, Flags).Invoke(_form, new object[] { null, EventArgs.Empty });
     }
 
-    private static void Until(Func<bool> done)
-    {
-        for (DateTime end = DateTime.Now.AddSeconds(20); !done() && DateTime.Now < end; Thread.Sleep(20))
-            Application.DoEvents();
-        Assert.True(done());
-    }
-
     /// <summary>
     /// Connects as the Connect button does once its dialog is accepted, with a time-out of 30 s; waits
     /// for the outcome.
@@ -98,7 +91,7 @@ public class RemoteExecTests
         login.PrivateKey = key;
         login.ProxyServer = "";
         typeof(RemoteExec).GetMethod("Connect", Flags).Invoke(_form, null);
-        Until(() => Field<ToolStrip>("toolbarMain").Enabled);
+        Local.Pump(() => Field<ToolStrip>("toolbarMain").Enabled);
     }
 
     /// <summary>Types a command and presses Send; returns the response box once Send is back.</summary>
@@ -106,7 +99,7 @@ public class RemoteExecTests
     {
         Field<TextBox>("txtCommand").Text = command;
         Click("btnSend_Click");
-        Until(() => Field<Button>("btnSend").Enabled);
+        Local.Pump(() => Field<Button>("btnSend").Enabled);
         return Field<TextBox>("txtResponse").Text;
     }
 
@@ -135,7 +128,7 @@ public class RemoteExecTests
             Assert.EndsWith("\r\n" + Local.User + "\r\n", Send("whoami"));
 
             Click("tsbLogout_Click");
-            Until(() => Field<ToolStripButton>("tsbLogin").Visible);
+            Local.Pump(() => Field<ToolStripButton>("tsbLogin").Visible);
             Connect("", Local.KeyPath);
             Assert.EndsWith("\r\nagain\r\n", Send("echo again"));
         });

@@ -104,13 +104,13 @@ public class SshTerminalWindowTests
     /// <summary>Waits for the shell's prompt, so that what is typed next is not read by the program before it.</summary>
     private static void Prompt(SshTerminalControl tc)
     {
-        TerminalControlTests.Pump(() => TerminalControlTests.Text(tc).TrimEnd().EndsWith("$"));
+        Local.Pump(() => TerminalControlTests.Text(tc).TrimEnd().EndsWith("$"));
     }
 
     private static void Run(TerminalWindow window, string command, string seen)
     {
         Terminal(window).ConsoleSendText(command + "\n");
-        TerminalControlTests.Pump(() => TerminalControlTests.Text(Terminal(window)).Contains(seen));
+        Local.Pump(() => TerminalControlTests.Text(Terminal(window)).Contains(seen));
     }
 
     [Fact]
@@ -121,7 +121,7 @@ public class SshTerminalWindowTests
         tc.TerminalName = "xterm";
         tc.KeysMode = TerminalKeysMode.UnixCentOS;
         Call(window, "Connect");
-        TerminalControlTests.Pump(() => Status(window) == "Ready");
+        Local.Pump(() => Status(window) == "Ready");
 
         Run(window, "ls --color=always -d /etc", "\n/etc\n");
         int row = Enumerable.Range(0, tc.Screen.Rows).First(y => TerminalControlTests.Row(tc, y).TrimEnd() == "/etc");
@@ -136,7 +136,7 @@ public class SshTerminalWindowTests
             f.DialogResult = DialogResult.OK;
         });
         Click(window, "tsbSendText_Click");
-        TerminalControlTests.Pump(() => TerminalControlTests.Text(tc).Contains("\nsent-42"));
+        Local.Pump(() => TerminalControlTests.Text(tc).Contains("\nsent-42"));
         WhenShown("PressKey", f =>
         {
             f.Controls.OfType<ComboBox>().First().SelectedItem = FunctionKey.Up;
@@ -144,12 +144,12 @@ public class SshTerminalWindowTests
         });
         Click(window, "tsbPressKey_Click");
         tc.ConsolePressKey(FunctionKey.Enter);
-        TerminalControlTests.Pump(() => Regex.Matches(TerminalControlTests.Text(tc), "^sent-42$", RegexOptions.Multiline).Count == 2);
+        Local.Pump(() => Regex.Matches(TerminalControlTests.Text(tc), "^sent-42$", RegexOptions.Multiline).Count == 2);
 
         Run(window, "cat -v", "cat -v\n");
         tc.ConsolePressKey(FunctionKey.F1);
         tc.ConsolePressKey(FunctionKey.Enter);
-        TerminalControlTests.Pump(() => TerminalControlTests.Text(tc).Contains("\n^[[[A\n"));
+        Local.Pump(() => TerminalControlTests.Text(tc).Contains("\n^[[[A\n"));
         tc.ConsoleSendText("\u0003");
         Prompt(tc);
 
@@ -157,7 +157,7 @@ public class SshTerminalWindowTests
         Assert.Equal(tc.GetSize(100, 30), tc.Size);
 
         Run(window, "exit", "Session has been closed.");
-        TerminalControlTests.Pump(() => Status(window) == "Not Connected");
+        Local.Pump(() => Status(window) == "Not Connected");
         Assert.True(((ToolStripButton)Field(window, "tsbLogin")).Visible);
         window.Close();
     }
@@ -172,11 +172,11 @@ public class SshTerminalWindowTests
             f.DialogResult = DialogResult.OK;
         });
         Call(window, "Connect");
-        TerminalControlTests.Pump(() => Status(window) == "Ready");
+        Local.Pump(() => Status(window) == "Ready");
         Run(window, "whoami", "\n" + Local.User + "\n");
 
         Click(window, "tsbLogout_Click");
-        TerminalControlTests.Pump(() => Status(window) == "Not Connected");
+        Local.Pump(() => Status(window) == "Not Connected");
         window.Close();
     }
 
@@ -186,15 +186,15 @@ public class SshTerminalWindowTests
         TerminalWindow window = Open("wrong", "");
         Func<string> message = NextMessage();
         Call(window, "Connect");
-        TerminalControlTests.Pump(() => message() != null && Status(window) == "Not Connected");
+        Local.Pump(() => message() != null && Status(window) == "Not Connected");
         Assert.Contains("Permission denied", message());
         Assert.True(((ToolStrip)Field(window, "toolbar")).Enabled);
 
         ((LoginInfo)Field(window, "_loginSettings")).Password = Local.Password;
         Call(window, "Connect");
-        TerminalControlTests.Pump(() => Status(window) == "Ready");
+        Local.Pump(() => Status(window) == "Ready");
         window.Close();
-        TerminalControlTests.Pump(() => !window.Visible);
+        Local.Pump(() => !window.Visible);
     }
 
     [Fact]
@@ -204,7 +204,7 @@ public class SshTerminalWindowTests
         WhenShown("PasswordPrompt", f => f.DialogResult = DialogResult.Cancel);
         Func<string> message = NextMessage();
         Call(window, "Connect");
-        TerminalControlTests.Pump(() => message() != null && Status(window) == "Not Connected");
+        Local.Pump(() => message() != null && Status(window) == "Not Connected");
         Assert.Equal("Password has not been provided\r\nThe connection will be closed", message());
         window.Close();
     }
@@ -217,7 +217,7 @@ public class SshTerminalWindowTests
         TerminalWindow window = Open(Local.Password, "");
         SshTerminalControl tc = Terminal(window);
         Call(window, "Connect");
-        TerminalControlTests.Pump(() => Status(window) == "Ready");
+        Local.Pump(() => Status(window) == "Ready");
 
         SaveAs((FileDialog)Field(window, "saveAniDialog"), Path.Combine(dir, "session.ans"));
         Click(window, "tsbStart_Click");
@@ -238,7 +238,7 @@ public class SshTerminalWindowTests
         Assert.Matches("\x1b\\[0;38;5;[0-9]+;48;5;[0-9]+mrecorded-5", File.ReadAllText(Path.Combine(dir, "screen.ans")));
 
         Click(window, "tsbLogout_Click");
-        TerminalControlTests.Pump(() => Status(window) == "Not Connected");
+        Local.Pump(() => Status(window) == "Not Connected");
         window.Close();
         Directory.Delete(dir, true);
     }

@@ -24,7 +24,7 @@ public class TelnetTerminalControlTests
 
     private static void WaitFor(TerminalControl tc, string pattern)
     {
-        TerminalControlTests.Pump(() => Regex.IsMatch(TerminalControlTests.Text(tc), pattern));
+        Local.Pump(() => Regex.IsMatch(TerminalControlTests.Text(tc), pattern));
     }
 
     private static void LogIn(TerminalControl tc)
@@ -56,7 +56,7 @@ public class TelnetTerminalControlTests
             WaitFor(tc, "\n30 100\n");
 
             tc.ConsoleSendText("exit\n");
-            TerminalControlTests.Pump(() => state == ShellSessionState.Closed);
+            Local.Pump(() => state == ShellSessionState.Closed);
         }
     }
 
@@ -68,7 +68,7 @@ public class TelnetTerminalControlTests
             AsyncCompletedEventArgs completed = null;
             tc.ConnectCompleted += (sender, e) => completed = e;
             tc.ConnectAsync(Local.Host, 23, "state");
-            TerminalControlTests.Pump(() => completed != null);
+            Local.Pump(() => completed != null);
 
             Assert.Null(completed.Error);
             Assert.Equal("state", completed.UserState);
@@ -88,7 +88,7 @@ public class TelnetTerminalControlTests
             AsyncCompletedEventArgs completed = null;
             tc.ConnectCompleted += (sender, e) => completed = e;
             tc.ConnectAsync(Local.Host, 1);
-            TerminalControlTests.Pump(() => completed != null);
+            Local.Pump(() => completed != null);
 
             Assert.IsType<TelnetException>(completed.Error);
             Assert.Equal(23, tc.ServerPort);

@@ -16,18 +16,6 @@ using Xunit;
 
 public class TerminalControlTests
 {
-    /// <summary>Pumps the UI thread's messages until done, or fails after 20 s.</summary>
-    internal static void Pump(Func<bool> done)
-    {
-        Stopwatch watch = Stopwatch.StartNew();
-        while (!done())
-        {
-            Assert.True(watch.ElapsedMilliseconds < 20000, "timed out");
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
-
     internal static string Row(TerminalControl tc, int y)
     {
         return new string(tc.Screen.Lines[y].Select(c => c.Char).ToArray());
@@ -67,15 +55,15 @@ public class TerminalControlTests
             tc.AuthenticateCompleted += (sender, e) => completed = e;
 
             tc.ConnectAsync(Local.Host, 22);
-            Pump(() => completed != null);
+            Local.Pump(() => completed != null);
             Assert.Null(completed.Error);
             completed = null;
             tc.AuthenticateAsync(Local.User, Local.Password, null);
-            Pump(() => completed != null);
+            Local.Pump(() => completed != null);
             Assert.Null(completed.Error);
 
             tc.ConsoleSendText("printf '\\033[6n'; read -rs -dR pos; echo \"at-${pos#??}\"; ls --color=always -d /etc\n");
-            Pump(() => Regex.IsMatch(Text(tc), "\n/etc\n"));
+            Local.Pump(() => Regex.IsMatch(Text(tc), "\n/etc\n"));
             Assert.Matches("\nat-[0-9]+;1\n", Text(tc));
             int row = Enumerable.Range(0, 24).First(y => Row(tc, y).TrimEnd() == "/etc");
             Cell etc = tc.Screen.Lines[row][1];
@@ -83,7 +71,7 @@ public class TerminalControlTests
             Assert.Equal(Cell.Bold, etc.Flags);
 
             tc.ConsoleSendText("exit\n");
-            Pump(() => states.Contains(ShellSessionState.Closed));
+            Local.Pump(() => states.Contains(ShellSessionState.Closed));
             Assert.Equal(new[] { ShellSessionState.Connected, ShellSessionState.Closed }, states.ToArray());
         }
     }
@@ -99,10 +87,10 @@ public class TerminalControlTests
             tc.ConnectCompleted += (sender, e) => completed = e;
             tc.AuthenticateCompleted += (sender, e) => completed = e;
             tc.ConnectAsync(Local.Host, 22);
-            Pump(() => completed != null);
+            Local.Pump(() => completed != null);
             completed = null;
             tc.AuthenticateAsync(Local.User, "wrong", null);
-            Pump(() => completed != null);
+            Local.Pump(() => completed != null);
 
             Assert.Contains("Permission denied", completed.Error.Message);
             Assert.Equal(ShellSessionState.Disconnected, tc.c_VQB);

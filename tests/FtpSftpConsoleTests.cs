@@ -88,8 +88,8 @@ public class FtpSftpConsoleTests : IDisposable
 
         Assert.Contains("putdir", output);
         Assert.True(Directory.Exists(Remote + "/made"));
-        Assert.Matches(@"\n(1a4|-rw-r--r-- 644) \d{4}-\d\d-\d\d \d\d:\d\d +6 B a\.txt\n", output);
-        Assert.Matches(@"\n(1ed|drwxr-xr-x 755) [-\d :]{16} +4 KB tree\n", output);
+        Assert.Matches(@"\n(-rw-r--r-- )?644 \d{4}-\d\d-\d\d \d\d:\d\d +6 B a\.txt\n", output);
+        Assert.Matches(@"\n(drwxr-xr-x )?755 [-\d :]{16} +4 KB tree\n", output);
         Assert.Matches("(?s)4 ftp file\\(s\\) found - .*3 ftp file\\(s\\) found - .*\na.txt\n.*4 ftp file\\(s\\) found", output);
         Assert.Matches("(?s)Current directory: \"" + Remote + "\".*Current directory: \"" + Remote + "/tree\""
             + ".*Current directory: \"" + Remote + "\".*Current directory: \"/\"", output);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
@@ -145,6 +146,21 @@ public class RemoteExecTests
             Assert.True(Field<ToolStripButton>("tsbLogin").Visible);
             Assert.False(Field<TextBox>("txtCommand").Enabled);
             Assert.EndsWith("Disconnected\r\n", Field<TextBox>("txtResponse").Text);
+        });
+    }
+
+    [Fact]
+    public void ADisconnectThatEndsInAnErrorIsShownAndLeavesTheWindowLoggedOut()
+    {
+        Run(delegate
+        {
+            Connect(Local.Password, "");
+            typeof(RemoteExec).GetMethod("client_DisconnectCompleted", Flags)
+                .Invoke(_form, new object[] { null, new AsyncCompletedEventArgs(new Exception("link lost"), false, null) });
+
+            Assert.Contains("link lost", Assert.Single(_messages));
+            Assert.True(Field<ToolStripButton>("tsbLogin").Visible);
+            Assert.False(Field<bool>("_connected"));
         });
     }
 

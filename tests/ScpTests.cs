@@ -51,7 +51,7 @@ public class ScpTests : IDisposable
     void Set(string field, object value) { typeof(ScpDemo.Main).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(_form, value); }
 
     /// <summary>Runs a method of the form, answering each dialog it opens.</summary>
-    void Click(string handler)
+    void Click(string handler, EventArgs e = null)
     {
         FieldInfo message = typeof(Form).Assembly.GetType("System.Windows.Forms.MessageBox+MessageBoxForm")
             .GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -73,7 +73,7 @@ public class ScpTests : IDisposable
         try
         {
             MethodInfo method = typeof(ScpDemo.Main).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance);
-            method.Invoke(_form, method.GetParameters().Length == 0 ? null : new object[] { null, EventArgs.Empty });
+            method.Invoke(_form, method.GetParameters().Length == 0 ? null : new object[] { null, e ?? EventArgs.Empty });
         }
         finally
         {
@@ -126,6 +126,18 @@ public class ScpTests : IDisposable
         Click("loginToolStripMenuItem_Click");
         Assert.Equal(new[] { "Login", "UnknownHostKey", "Login" }, _shown);
         Assert.Equal("Disconnect", Menu.Text);
+    }
+
+    [Fact]
+    public void AnotherHostKeyLaterInTheSessionIsAskedForAgain()
+    {
+        Connect();
+        _answer = dialog => DialogResult.Cancel;
+        var other = new HostKeyVerifyingEventArgs("ssh-ed25519 another key");
+        Click("client_HostKeyVerifying", other);
+
+        Assert.Equal(new[] { "UnknownHostKey" }, _shown);
+        Assert.False(other.Accept);
     }
 
     [Fact]

@@ -27,8 +27,8 @@ public class SftpListTests
 
         Assert.Contains(" SFTP server: 127.0.0.1:22\r\n", output);
         Assert.Contains(" Directory of /etc\r\n", output);
-        Assert.Matches(@"\n1a4 \d{4}-\d\d-\d\d \d\d:\d\d +[\d.]+ (B|KB) passwd\n", output);
-        Assert.Matches(@"\n1ed [-\d :]{16} +4 KB \.\.\n", output);
+        Assert.Matches(@"\n644 \d{4}-\d\d-\d\d \d\d:\d\d +[\d.]+ (B|KB) passwd\n", output);
+        Assert.Matches(@"\n755 [-\d :]{16} +4 KB \.\.\n", output);
         Assert.EndsWith(Directory.GetFileSystemEntries("/etc").Length + " items found.\n", output);
     }
 

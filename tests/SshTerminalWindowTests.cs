@@ -1,6 +1,7 @@
 extern alias SshTerminal;
 
 using System;
+using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -198,6 +199,21 @@ public class SshTerminalWindowTests
     }
 
     [Fact]
+    public void ADisconnectThatEndsInAnErrorIsShownAndLeavesTheWindowLoggedOut()
+    {
+        TerminalWindow window = Open(Local.Password, "");
+        Call(window, "Connect");
+        Local.Pump(() => Status(window) == "Ready");
+        Func<string> message = NextMessage();
+        Call(window, "client_DisconnectCompleted", null, new AsyncCompletedEventArgs(new Exception("link lost"), false, null));
+
+        Assert.Contains("link lost", message());
+        Assert.Equal("Not Connected", Status(window));
+        Assert.True(((ToolStripButton)Field(window, "tsbLogin")).Visible);
+        window.Close();
+    }
+
+    [Fact]
     public void CancellingThePassphraseClosesTheConnection()
     {
         TerminalWindow window = Open("", Local.KeyPath);
@@ -252,7 +268,7 @@ public class SshTerminalWindowTests
             object[] pages = (object[])Field(f, "_pages");
             ((TextBox)Field(pages[0], "txtTerminalName")).Text = "vt220";
             foreach (var (name, index) in new[] { ("cbxNewLineType", 1), ("cbxCursorKey", 1), ("cbxKeyMode", 5), ("cbxHomeEndKeys", 1),
-                ("cbxBackspaceKey", 1), ("cbxEncoding", 18) })
+                ("cbxBackspaceKey", 1), ("cbxEncoding", 10) })
                 ((ComboBox)Field(pages[0], name)).SelectedIndex = index;
             ((CheckBox)Field(pages[0], "chkLocalEcho")).Checked = true;
             ((CheckBox)Field(pages[0], "chkAutoWrap")).Checked = false;
@@ -265,18 +281,22 @@ public class SshTerminalWindowTests
             ((Button)Field(f, "btnOK")).PerformClick();
         });
         Click(window, "tsbSettings_Click");
-        const string changed = "vt220 CrLf Application Vt100Plus Rxvt Delete utf-8 True False 12000 9 4 15 Block False True";
+        const string changed = "vt220 CrLf Application Vt100Plus Rxvt Delete iso-8859-1 True False 12000 9 4 15 Block False True";
         Assert.Equal(changed, Settings(Terminal(window)));
         window.Close();
 
         window = Open(Local.Password, "");
         Assert.Equal(changed, Settings(Terminal(window)));
+        Assert.Equal(1252, Terminal(window).Encoding.CodePage);
+        int shownEncoding = -1;
         WhenShown("Config", f =>
         {
+            shownEncoding = ((ComboBox)Field(((object[])Field(f, "_pages"))[0], "cbxEncoding")).SelectedIndex;
             ((Button)Field(f, "btnReset")).PerformClick();
             ((Button)Field(f, "btnOK")).PerformClick();
         });
         Click(window, "tsbSettings_Click");
+        Assert.Equal(10, shownEncoding);
         Assert.Equal("tterm CrLf Application Vt400 Standard ControlH iso-8859-1 False True 30000 10 0 7 Underline True True",
             Settings(Terminal(window)));
         window.Close();

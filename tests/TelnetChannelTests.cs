@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using ComponentPro.Net.Terminal;
 using Xunit;
 
@@ -90,15 +91,17 @@ public class TelnetChannelTests : IDisposable
     }
 
     [Fact]
-    public void TheTerminalTypeIsSentOnSendEvenWhenTheRequestIsSplit()
+    public async Task TheTerminalTypeIsSentOnSendEvenWhenTheRequestIsSplit()
     {
         c_VSA channel = Open(Settings(false));
         ServerReads(3);
 
+        // The client is already reading when the first part arrives, so it parses the two parts apart.
+        Task<string> read = Task.Run(() => ClientReads(channel, 1));
         _server.Send(new byte[] { Iac, Sb, TerminalType });
         Thread.Sleep(200);
         _server.Send(new byte[] { 1, Iac, Se, (byte)'!' });
-        Assert.Equal("!", ClientReads(channel, 1));
+        Assert.Equal("!", await read);
 
         Assert.Equal(new byte[] { Iac, Sb, TerminalType, 0, (byte)'x', (byte)'t', (byte)'e', (byte)'r', (byte)'m', Iac, Se },
             ServerReads(11));

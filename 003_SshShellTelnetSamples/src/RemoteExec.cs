@@ -403,7 +403,6 @@ namespace SshShellTelnetSamples
             if (e.Error != null)
             {
                 Util.ShowError(e.Error);
-                return;
             }
 
             EnableDialog(true);

@@ -582,7 +582,10 @@ namespace FtpSftpSamples
             else if (parameters.Length == 1)
                 username = parameters[0];
             else
+            {
                 ConsoleUtil.WriteInfo("Usage: auth [username]");
+                return;
+            }
 
             Console.Write("Password: ");
             string password = ReadLine();
@@ -950,8 +953,8 @@ namespace FtpSftpSamples
                     else
                     {
                         // Any entry that is not FtpFileInfo is cast to SftpFileInfo here, and its
-                        // permissions are printed in base 16.
-                        Console.Write(Convert.ToString((int)((SftpFileInfo)file).Permissions, 16).PadLeft(3, '0') + " ");
+                        // permissions are printed in octal, as for FTP.
+                        Console.Write(Convert.ToString((int)((SftpFileInfo)file).Permissions, 8).PadLeft(3, '0') + " ");
                     }
 
                     DateTime date = file.LastWriteTime;

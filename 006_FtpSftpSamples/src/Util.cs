@@ -28,8 +28,8 @@ namespace FtpSftpSamples
             {
                 // CreateSubKey opens the key, creating it if absent; any registry failure is
                 // swallowed, so a save can silently do nothing.
-                RegistryKey softKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\SampleVendor\\Samples\\FtpSftpMultipleThreadsTransferFiles");
-                softKey.SetValue(keyName, value);
+                using (RegistryKey softKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\SampleVendor\\Samples\\FtpSftpMultipleThreadsTransferFiles"))
+                    softKey.SetValue(keyName, value);
             }
             catch { }
         }
@@ -38,8 +38,8 @@ namespace FtpSftpSamples
         {
             try
             {
-                RegistryKey softKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\SampleVendor\\Samples\\FtpSftpMultipleThreadsTransferFiles");
-                return softKey.GetValue(keyName, defaultValue);
+                using (RegistryKey softKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\SampleVendor\\Samples\\FtpSftpMultipleThreadsTransferFiles"))
+                    return softKey.GetValue(keyName, defaultValue);
             }
             catch
             {
@@ -56,10 +56,10 @@ namespace FtpSftpSamples
         {
             try
             {
-                RegistryKey softKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\SampleVendor\\Samples\\FtpSftpMultipleThreadsTransferFiles");
                 // Stored text that fails to parse falls back to defaultValue, as does a missing
                 // value.
-                return int.Parse(softKey.GetValue(keyName, defaultValue).ToString());
+                using (RegistryKey softKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\SampleVendor\\Samples\\FtpSftpMultipleThreadsTransferFiles"))
+                    return int.Parse(softKey.GetValue(keyName, defaultValue).ToString());
             }
             catch
             {
@@ -71,8 +71,8 @@ namespace FtpSftpSamples
         {
             try
             {
-                RegistryKey softKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\SampleVendor\\Samples\\FtpSftpMultipleThreadsTransferFiles");
-                return long.Parse(softKey.GetValue(keyName, defaultValue).ToString());
+                using (RegistryKey softKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\SampleVendor\\Samples\\FtpSftpMultipleThreadsTransferFiles"))
+                    return long.Parse(softKey.GetValue(keyName, defaultValue).ToString());
             }
             catch
             {

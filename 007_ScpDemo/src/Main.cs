@@ -16,7 +16,7 @@ namespace ScpDemo {
         private readonly bool _exception;
         private LoginInfo _loginSettings;
         private SettingInfo _settings;
-        private bool _sessionAccepted;
+        private string _sessionKey;
         private readonly Hashtable _acceptedKeys = new Hashtable();
 
         public Main() {
@@ -48,8 +48,11 @@ namespace ScpDemo {
             if (loginToolStripMenuItem.Enabled && loginToolStripMenuItem.Text == "Disconnect") {
                 Disconnect();
             }
-            _loginSettings.SaveConfig();
-            _settings.SaveConfig();
+            // After a failed license check the settings were never loaded, so nothing is saved.
+            if (!_exception) {
+                _loginSettings.SaveConfig();
+                _settings.SaveConfig();
+            }
             base.OnClosed(e);
         }
 
@@ -59,7 +62,7 @@ namespace ScpDemo {
             try {
                 // Cleared on every connect so acceptance from an earlier session does not skip the
                 // prompt for a new server.
-                _sessionAccepted = false;
+                _sessionKey = null;
                 // Settings hold seconds and the client takes milliseconds, so 30 becomes 30000.
                 client.Timeout = _settings.Timeout * 1000; //milliseconds
                 client.ReconnectionMaxRetries = _settings.ReconnectionMaxRetries;
@@ -346,9 +349,9 @@ namespace ScpDemo {
         private void client_HostKeyVerifying(object sender, HostKeyVerifyingEventArgs e) {
             var receivedKey = e.HostKey;
             // A key is accepted without prompting if the user marked it "always accept" earlier in
-            // this run, or if any key was already accepted during the current Connect call, so
-            // later checks in the same session, such as reconnects, do not prompt again.
-            if (_acceptedKeys.ContainsKey(receivedKey) || _sessionAccepted) {
+            // this run, or if the same key was already accepted during the current Connect call, so
+            // later checks of it in the same session, such as reconnects, do not prompt again.
+            if (_acceptedKeys.ContainsKey(receivedKey) || receivedKey == _sessionKey) {
                 e.Accept = true;
             }
             else {
@@ -360,7 +363,7 @@ namespace ScpDemo {
                         _acceptedKeys.Add(receivedKey, true);
                     }
                     e.Accept = true;
-                    _sessionAccepted = true;
+                    _sessionKey = receivedKey;
                 }
             }
         }

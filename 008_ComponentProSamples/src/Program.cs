@@ -161,9 +161,9 @@ namespace ComponentPro.Samples
         /// </summary>
         static void ShowItemInfo(SftpFileInfo item)
         {
-            // Permissions are printed in hexadecimal and padded to at least three digits. For
-            // example, a value of 0x1A4 prints "1a4".
-            Console.Write(Convert.ToString((int)item.Permissions, 16).PadLeft(3, '0') + " ");
+            // Permissions are printed in octal and padded to at least three digits. For
+            // example, a value of 420 prints "644".
+            Console.Write(Convert.ToString((int)item.Permissions, 8).PadLeft(3, '0') + " ");
             // Format "u" gives "yyyy-MM-dd HH:mm:ssZ". The first 16 characters keep it down to
             // minutes, as in "2010-05-03 14:07".
             Console.Write(item.LastWriteTime.ToString("u").Substring(0, 16));

@@ -61,6 +61,7 @@ namespace SshShellTelnetSamples
 				EnableLogin(false);
 				SetStatus( "Not Connected" );
 				_connected = false;
+				tsbStop_Click(null, EventArgs.Empty);
 			}
 		}
 
@@ -116,7 +117,7 @@ namespace SshShellTelnetSamples
 			Util.SaveProperty("KeysMode", (int)tc.KeysMode);
 			Util.SaveProperty("HEKeysMode", (int)tc.HomeAndEndKeys);
 			Util.SaveProperty("BackspaceKey", (int)tc.BackspaceKey);
-			Util.SaveProperty("Encoding", tc.Encoding.BodyName);
+			Util.SaveProperty("Encoding", tc.Encoding.WebName);
 			Util.SaveProperty("CharWrapMode", tc.AutoWrap);
 			Util.SaveProperty("LocalEcho", tc.LocalEcho);
 			Util.SaveProperty("CursorColor", tc.NormalCursorColorIndex);
@@ -138,7 +139,7 @@ namespace SshShellTelnetSamples
 			tc.KeysMode = (TerminalKeysMode)Util.GetIntProperty("KeysMode", (int)TerminalKeysMode.UnixCentOS);
 			tc.HomeAndEndKeys = (TerminalHomeAndEndKeys)Util.GetIntProperty("HEKeysMode", 0);
 			tc.BackspaceKey = (TerminalBackspaceKey)Util.GetIntProperty("BackspaceKey", 0);
-			// Saved as BodyName and resolved by name again, so the stored text must be a name
+			// Saved as WebName and resolved by name again, so the stored text must be a name
 			// GetEncoding accepts.
 			tc.Encoding = System.Text.Encoding.GetEncoding((string)Util.GetProperty("Encoding", "iso-8859-1"));
 			// Booleans are saved as bool text and read back by comparing with "True". Any other
@@ -637,7 +638,6 @@ namespace SshShellTelnetSamples
 			if( e.Error != null ) 
 			{
 				Util.ShowError( e.Error );
-				return;
 			}
 			SetDisconnectedStatus();
 		}

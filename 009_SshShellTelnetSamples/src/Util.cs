@@ -40,7 +40,7 @@ namespace SshShellTelnetSamples
 			// Any registry failure is swallowed, so a setting that cannot be written is simply
 			// lost.
 			try{
-		        	RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\ComponentPro\Samples\SshClient");
+		        	using(RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\ComponentPro\Samples\SshClient"))
 				key.SetValue(keyName, value);
 			}catch{
 			}		   
@@ -56,7 +56,7 @@ namespace SshShellTelnetSamples
 			try{
 		        	// CreateSubKey opens the key if it exists, so a read also creates an empty key
 		        	// on first run.
-		        	RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\ComponentPro\Samples\SshClient");
+		        	using(RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\ComponentPro\Samples\SshClient"))
 				
 			  	return key.GetValue(keyName, defaultValue);	
 			}catch{
@@ -81,7 +81,7 @@ namespace SshShellTelnetSamples
                 /// <returns>integer property value</returns>
                 public static int GetIntProperty(string keyName, int defaultValue){
 			try{
-		        	RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\ComponentPro\Samples\SshClient");
+		        	using(RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\ComponentPro\Samples\SshClient"))
 				
 			  	// The stored value may be a string or a number, so it is rendered as text and
 			  	// parsed; a missing name parses the default, and text that is not an integer falls
@@ -100,7 +100,7 @@ namespace SshShellTelnetSamples
                 /// <returns></returns>
                 public static long GetLongProperty(string keyName, long defaultValue){
 			try{
-		        	RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\ComponentPro\Samples\SshClient");
+		        	using(RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\ComponentPro\Samples\SshClient"))
 				
 			  	// Same as the integer case; a value outside the long range also ends in
 			  	// defaultValue.

@@ -98,9 +98,9 @@ namespace SshShellTelnetSamples.Pages
                 for (int i = 0; i < _encodingNames.Length; i++)
                 {
                     string encodingName = _encodingNames[i];
-                    // Case is ignored when matching against BodyName. If no entry matches, the
+                    // Case is ignored when matching against WebName. If no entry matches, the
                     // combo keeps its previous selection.
-                    if (string.Equals(encodingName, _ctrl.Encoding.BodyName, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(encodingName, _ctrl.Encoding.WebName, StringComparison.OrdinalIgnoreCase))
                     {
                         cbxEncoding.SelectedIndex = i;
                     }

@@ -82,6 +82,9 @@ namespace ComponentPro.Net.Terminal {
 
     Hashtable options = new Hashtable();
     private ParserState state = ParserState.Data;
+    // The subnegotiation being parsed and its IS or SEND byte, kept with state across reads.
+    private byte command = 0xFF;
+    private TelnetOption subnegotiated;
     private byte[] negotiationBuffer;
 
     /// <summary>
@@ -739,9 +742,6 @@ namespace ComponentPro.Net.Terminal {
     /// IsDataAvailable first, because the IAC IAC and EC branches write to output.
     /// </summary>
     public void c_LRV(byte[] buffer, ref int index, int end, byte[] output, ref int offset, ref int count) {
-      byte command = 0xFF;
-      TelnetOption subnegotiated = null;
-
       while(index < end) {
         OptionNegotiation negotiation;
         byte b = buffer[index++];
@@ -851,6 +851,7 @@ namespace ComponentPro.Net.Terminal {
 
         case ParserState.Subnegotiation:
           subnegotiated = GetOption(b);
+          command = 0xFF;
           state = ParserState.SubnegotiationData;
           break;
 

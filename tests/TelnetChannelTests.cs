@@ -25,22 +25,22 @@ public class TelnetChannelTests : IDisposable
             _server.Close();
     }
 
-    private c_VSA Open(c_MSA settings)
+    private TelnetChannel Open(TelnetSettings settings)
     {
         _listener.Start();
         TelnetClient client = new TelnetClient("127.0.0.1", ((IPEndPoint)_listener.LocalEndpoint).Port);
         client.Timeout = 5000;
-        c_VSA channel = new c_VSA(null, client, settings, 80, 25);
+        TelnetChannel channel = new TelnetChannel(null, client, settings, 80, 25);
         _server = _listener.AcceptSocket();
         _server.ReceiveTimeout = 5000;
         return channel;
     }
 
-    private static c_MSA Settings(bool localEcho)
+    private static TelnetSettings Settings(bool localEcho)
     {
-        c_MSA settings = new c_MSA();
-        settings.c_HZU = "xterm";
-        settings.c_O5U = localEcho;
+        TelnetSettings settings = new TelnetSettings();
+        settings.TerminalType = "xterm";
+        settings.LocalEcho = localEcho;
         return settings;
     }
 
@@ -52,19 +52,19 @@ public class TelnetChannelTests : IDisposable
         return data;
     }
 
-    private static string ClientReads(c_VSA channel, int count)
+    private static string ClientReads(TelnetChannel channel, int count)
     {
         byte[] data = new byte[count];
         int read = 0;
         while (read < count)
-            read += channel.c_FWB(data, read, count - read);
+            read += channel.Read(data, read, count - read);
         return new string(data.Select(b => (char)b).ToArray());
     }
 
     [Fact]
     public void OptionsAreAnsweredPerOptionAndTheWindowSizeFollowsDo()
     {
-        c_VSA channel = Open(Settings(false));
+        TelnetChannel channel = Open(Settings(false));
         Assert.Equal(new byte[] { Iac, Do, Echo }, ServerReads(3));
 
         _server.Send(new byte[] { Iac, Will, Echo, Iac, Will, Sga, Iac, Will, 99, Iac, Do, TerminalType,
@@ -74,26 +74,26 @@ public class TelnetChannelTests : IDisposable
         Assert.Equal(new byte[] { Iac, Do, Sga, Iac, Dont, 99, Iac, Will, TerminalType,
             Iac, Will, WindowSize, Iac, Sb, WindowSize, 0, 80, 0, 25, Iac, Se, Iac, Wont, 99 }, ServerReads(24));
 
-        channel.c_PTU(100, 30);
+        channel.SetTerminalSize(100, 30);
         Assert.Equal(new byte[] { Iac, Sb, WindowSize, 0, 100, 0, 30, Iac, Se }, ServerReads(9));
     }
 
     [Fact]
     public void LocalEchoRefusesTheServersEchoAndAResizeOffersTheWindowSize()
     {
-        c_VSA channel = Open(Settings(true));
+        TelnetChannel channel = Open(Settings(true));
         _server.Send(new byte[] { Iac, Will, Echo, (byte)'x' });
         Assert.Equal("x", ClientReads(channel, 1));
         Assert.Equal(new byte[] { Iac, Dont, Echo }, ServerReads(3));
 
-        channel.c_PTU(90, 20);
+        channel.SetTerminalSize(90, 20);
         Assert.Equal(new byte[] { Iac, Will, WindowSize }, ServerReads(3));
     }
 
     [Fact]
     public async Task TheTerminalTypeIsSentOnSendEvenWhenTheRequestIsSplit()
     {
-        c_VSA channel = Open(Settings(false));
+        TelnetChannel channel = Open(Settings(false));
         ServerReads(3);
 
         // The client is already reading when the first part arrives, so it parses the two parts apart.
@@ -110,7 +110,7 @@ public class TelnetChannelTests : IDisposable
     [Fact]
     public void EscapedIacAndEraseCharacterArriveAsData()
     {
-        c_VSA channel = Open(Settings(false));
+        TelnetChannel channel = Open(Settings(false));
         _server.Send(new byte[] { (byte)'a', Iac, Iac, (byte)'b', Iac, 247, (byte)'c', Iac, 241, (byte)'d' });
 
         Assert.Equal("a\u00ffb\u007fcd", ClientReads(channel, 6));
@@ -124,9 +124,9 @@ public class TelnetChannelTests : IDisposable
     [InlineData((int)BreakSequence.CtrlZ, new byte[] { 26 })]
     public void ABreakSendsTheSequenceOfTheSetting(int sequence, byte[] expected)
     {
-        c_MSA settings = Settings(true);
-        settings.c_N8U = (BreakSequence)sequence;
-        Open(settings).c_QTU(0);
+        TelnetSettings settings = Settings(true);
+        settings.BreakSequence = (BreakSequence)sequence;
+        Open(settings).SendBreak(0);
 
         Assert.Equal(expected, ServerReads(expected.Length));
     }
@@ -137,7 +137,7 @@ public class TelnetChannelTests : IDisposable
         TelnetClient client = new TelnetClient("127.0.0.1", 1);
         client.Timeout = 5000;
 
-        Exception error = Assert.Throws<ComponentPro.Net.TelnetException>(() => new c_VSA(null, client));
+        Exception error = Assert.Throws<ComponentPro.Net.TelnetException>(() => new TelnetChannel(null, client));
         Assert.IsType<SocketException>(error.InnerException);
     }
 }

@@ -26,14 +26,14 @@ namespace ComponentPro.Net
                 StringBuilder line = new StringBuilder();
                 byte[] buffer = new byte[1];
                 int wait = timeout > 0 ? timeout * 1000 : -1;
-                while (line.Length < 255 && socket.c_NVB(wait, SelectMode.SelectRead)
-                    && socket.c_FWB(buffer, 0, 1, SocketFlags.None) == 1 && buffer[0] != '\n')
+                while (line.Length < 255 && socket.Poll(wait, SelectMode.SelectRead)
+                    && socket.Read(buffer, 0, 1, SocketFlags.None) == 1 && buffer[0] != '\n')
                     line.Append((char)buffer[0]);
                 return line.ToString().TrimEnd('\r');
             }
             finally
             {
-                socket.c_JWB();
+                socket.Close();
             }
         }
 

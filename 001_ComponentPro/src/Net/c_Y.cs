@@ -14,22 +14,22 @@ namespace ComponentPro.Net
         public abstract void c_PVB(string host, int port);
 
         /// <summary>True when data can be read without waiting.</summary>
-        public abstract bool c_NWB { get; }
+        public abstract bool DataAvailable { get; }
 
         /// <summary>The socket's state.</summary>
-        public abstract c_W c_LVB();
+        public abstract c_W GetState();
 
         /// <summary>Waits up to microSeconds for the socket to be ready in the given mode.</summary>
-        public abstract bool c_NVB(int microSeconds, SelectMode mode);
+        public abstract bool Poll(int microSeconds, SelectMode mode);
 
         /// <summary>Receives bytes; 0 when the peer has closed.</summary>
-        public abstract int c_FWB(byte[] buffer, int offset, int count, SocketFlags flags);
+        public abstract int Read(byte[] buffer, int offset, int count, SocketFlags flags);
 
         /// <summary>Sends bytes.</summary>
-        public abstract int c_DWB(byte[] buffer, int offset, int count, SocketFlags flags);
+        public abstract int Write(byte[] buffer, int offset, int count, SocketFlags flags);
 
         /// <summary>Closes the socket.</summary>
-        public abstract void c_JWB();
+        public abstract void Close();
     }
 
     /// <summary>The state of a socket.</summary>

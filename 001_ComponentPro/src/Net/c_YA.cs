@@ -146,32 +146,32 @@ namespace ComponentPro.Net
             return data;
         }
 
-        public override bool c_NWB
+        public override bool DataAvailable
         {
             get { return _socket != null && _socket.Available > 0; }
         }
 
-        public override c_W c_LVB()
+        public override c_W GetState()
         {
             return _socket != null && _socket.Connected ? c_W.Connected : c_W.Closed;
         }
 
-        public override bool c_NVB(int microSeconds, SelectMode mode)
+        public override bool Poll(int microSeconds, SelectMode mode)
         {
             return _socket.Poll(microSeconds, mode);
         }
 
-        public override int c_FWB(byte[] buffer, int offset, int count, SocketFlags flags)
+        public override int Read(byte[] buffer, int offset, int count, SocketFlags flags)
         {
             return _socket.Receive(buffer, offset, count, flags);
         }
 
-        public override int c_DWB(byte[] buffer, int offset, int count, SocketFlags flags)
+        public override int Write(byte[] buffer, int offset, int count, SocketFlags flags)
         {
             return _socket.Send(buffer, offset, count, flags);
         }
 
-        public override void c_JWB()
+        public override void Close()
         {
             if (_socket != null)
                 _socket.Close();

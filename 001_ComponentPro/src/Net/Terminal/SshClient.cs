@@ -15,7 +15,7 @@ namespace ComponentPro.Net.Terminal
         private string _serverName;
         private int _serverPort;
         private Renci.SshNet.SshClient _ssh;
-        private c_ERA _channel;
+        private TerminalChannel _channel;
 
         public SshClient()
         {
@@ -42,7 +42,7 @@ namespace ComponentPro.Net.Terminal
             get
             {
                 return _serverName != null && (_ssh == null || _ssh.IsConnected)
-                    && (_channel == null || _channel.c_LVB() == c_FRA.Open);
+                    && (_channel == null || _channel.GetState() == ChannelState.Open);
             }
         }
 
@@ -130,7 +130,7 @@ namespace ComponentPro.Net.Terminal
         /// <summary>
         /// Opens a shell channel with a terminal of the given type and size.
         /// </summary>
-        private c_ERA OpenChannel(string terminalName, int columns, int rows, bool echo)
+        private TerminalChannel OpenChannel(string terminalName, int columns, int rows, bool echo)
         {
             if (_ssh == null)
                 throw new InvalidOperationException("Not authenticated.");
@@ -152,7 +152,7 @@ namespace ComponentPro.Net.Terminal
         public void Disconnect()
         {
             if (_channel != null)
-                _channel.c_JWB();
+                _channel.Close();
             if (_ssh != null)
             {
                 _ssh.Disconnect();

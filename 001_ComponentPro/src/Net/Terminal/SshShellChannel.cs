@@ -7,7 +7,7 @@ namespace ComponentPro.Net.Terminal
     /// <summary>
     /// The terminal channel of an SSH shell session, over an SSH.NET shell stream.
     /// </summary>
-    internal class SshShellChannel : c_ERA
+    internal class SshShellChannel : TerminalChannel
     {
         private readonly ShellStream _stream;
         private readonly AutoResetEvent _signal = new AutoResetEvent(false);
@@ -24,77 +24,77 @@ namespace ComponentPro.Net.Terminal
             _stream.Closed += delegate { _closed = true; _signal.Set(); };
         }
 
-        public override c_GRA c_LGB
+        public override TerminalChannelKind Kind
         {
-            get { return c_GRA.c_HGB; }
+            get { return TerminalChannelKind.Shell; }
         }
 
-        public override int c_LWB
+        public override int Available
         {
-            get { return c_NVB(100) == c_HRA.Ready ? 1 : 0; }
+            get { return Poll(100) == PollResult.Ready ? 1 : 0; }
         }
 
-        public override bool c_NWB
+        public override bool DataAvailable
         {
             get { return _stream.DataAvailable; }
         }
 
-        public override int c_GTU
+        public override int Columns
         {
             get { return _columns; }
         }
 
-        public override int c_HTU
+        public override int Rows
         {
             get { return _rows; }
         }
 
-        public override c_FRA c_LVB()
+        public override ChannelState GetState()
         {
-            return _closed || !_stream.CanWrite ? c_FRA.Closed : c_FRA.Open;
+            return _closed || !_stream.CanWrite ? ChannelState.Closed : ChannelState.Open;
         }
 
-        public override c_HRA c_NVB(int timeout)
+        public override PollResult Poll(int timeout)
         {
             int start = Environment.TickCount;
             while (true)
             {
                 if (_stream.DataAvailable)
-                    return c_HRA.Ready;
-                if (c_LVB() == c_FRA.Closed)
-                    return c_HRA.Closed;
+                    return PollResult.Ready;
+                if (GetState() == ChannelState.Closed)
+                    return PollResult.Closed;
                 int left = timeout / 1000 - (Environment.TickCount - start);
                 if (left <= 0)
-                    return c_HRA.Timeout;
+                    return PollResult.Timeout;
                 _signal.WaitOne(Math.Min(left, 50));
             }
         }
 
-        public override int c_DWB(byte[] buffer, int offset, int count)
+        public override int Write(byte[] buffer, int offset, int count)
         {
             _stream.Write(buffer, offset, count);
             _stream.Flush();
             return count;
         }
 
-        public override int c_FWB(byte[] buffer, int offset, int count)
+        public override int Read(byte[] buffer, int offset, int count)
         {
             return _stream.Read(buffer, offset, count);
         }
 
-        public override void c_PTU(int columns, int rows)
+        public override void SetTerminalSize(int columns, int rows)
         {
             _columns = columns;
             _rows = rows;
             _stream.ChangeWindowSize((uint)columns, (uint)rows, 0, 0);
         }
 
-        public override void c_QTU(int duration)
+        public override void SendBreak(int duration)
         {
             throw new NotSupportedException("An SSH shell channel cannot send a break.");
         }
 
-        public override void c_JWB()
+        public override void Close()
         {
             _closed = true;
             _stream.Dispose();

@@ -33,9 +33,9 @@ namespace ComponentPro.Net.Terminal
         /// <summary>Connects and opens a shell for a terminal of the given type and size.</summary>
         public TerminalShell OpenShell(string terminalName, int columns, int rows, bool localEcho)
         {
-            c_MSA settings = new c_MSA();
-            settings.c_HZU = terminalName;
-            settings.c_O5U = localEcho;
+            TelnetSettings settings = new TelnetSettings();
+            settings.TerminalType = terminalName;
+            settings.LocalEcho = localEcho;
             return new TelnetClientShell(new TelnetConnection(_proxy, settings, columns, rows), this);
         }
     }
@@ -46,11 +46,11 @@ namespace ComponentPro.Net.Terminal
     internal class TelnetConnection
     {
         internal readonly c_X Proxy;
-        internal readonly c_MSA Settings;
+        internal readonly TelnetSettings Settings;
         internal readonly int Columns;
         internal readonly int Rows;
 
-        internal TelnetConnection(c_X proxy, c_MSA settings, int columns, int rows)
+        internal TelnetConnection(c_X proxy, TelnetSettings settings, int columns, int rows)
         {
             Proxy = proxy;
             Settings = settings;
@@ -60,9 +60,9 @@ namespace ComponentPro.Net.Terminal
     }
 
     /// <summary>
-    /// The telnet channel of a shell: c_VSA connected with a connection's settings.
+    /// The telnet channel of a shell: TelnetChannel connected with a connection's settings.
     /// </summary>
-    internal class TelnetShellChannel : c_VSA
+    internal class TelnetShellChannel : TelnetChannel
     {
         internal TelnetShellChannel(TelnetConnection connection, TelnetClient client)
             : base(connection.Proxy, client, connection.Settings, connection.Columns, connection.Rows)

@@ -19,19 +19,19 @@ namespace ComponentPro.Net.Terminal
         private static readonly Regex Prompt = new Regex(@"[$#>%] ?\z");
         private static readonly Regex Escape = new Regex(@"\x1b(\[([\x30-\x3f]*)([\x20-\x2f]*)([\x40-\x7e])|\][^\x07\x1b]*(\x07|\x1b\\)|[\x20-\x2f]*[\x30-\x7e])|\x00");
 
-        private readonly c_ERA _channel;
+        private readonly TerminalChannel _channel;
         private readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
         private string _lastCommand;
 
         /// <param name="channel">The channel to the remote shell.</param>
         /// <param name="client">The client the shell belongs to.</param>
-        internal TerminalShell(c_ERA channel, object client)
+        internal TerminalShell(TerminalChannel channel, object client)
         {
             _channel = channel;
             Timeout = 30000;
         }
 
-        internal c_ERA Channel
+        internal TerminalChannel Channel
         {
             get { return _channel; }
         }
@@ -50,7 +50,7 @@ namespace ComponentPro.Net.Terminal
             if (command == null)
                 throw new ArgumentNullException("command");
             byte[] data = Encoding.UTF8.GetBytes(command + "\n");
-            _channel.c_DWB(data, 0, data.Length);
+            _channel.Write(data, 0, data.Length);
             _lastCommand = command;
         }
 
@@ -78,20 +78,20 @@ namespace ComponentPro.Net.Terminal
                 if (atPrompt)
                     wait = Math.Min(wait, QuietTime);
 
-                c_HRA result = _channel.c_NVB(Math.Min(wait, 1000) * 1000);
-                if (result == c_HRA.Closed)
+                PollResult result = _channel.Poll(Math.Min(wait, 1000) * 1000);
+                if (result == PollResult.Closed)
                 {
                     closed = true;
                     break;
                 }
-                if (result == c_HRA.Timeout)
+                if (result == PollResult.Timeout)
                 {
                     if (atPrompt && wait <= QuietTime)
                         break;
                     continue;
                 }
 
-                int read = _channel.c_FWB(buffer, 0, buffer.Length);
+                int read = _channel.Read(buffer, 0, buffer.Length);
                 if (read == 0)
                 {
                     closed = true;

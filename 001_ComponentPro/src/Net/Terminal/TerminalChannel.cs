@@ -2,56 +2,56 @@ namespace ComponentPro.Net.Terminal
 {
     /// <summary>
     /// A terminal channel: the byte stream between a terminal shell and the remote side (a telnet
-    /// connection or an SSH shell). Time-outs given to c_NVB are in microseconds.
+    /// connection or an SSH shell). Time-outs given to Poll are in microseconds.
     /// </summary>
-    internal abstract class c_ERA
+    internal abstract class TerminalChannel
     {
         /// <summary>The kind of the channel.</summary>
-        public abstract c_GRA c_LGB { get; }
+        public abstract TerminalChannelKind Kind { get; }
 
         /// <summary>1 when data is ready to read within a short wait, else 0.</summary>
-        public abstract int c_LWB { get; }
+        public abstract int Available { get; }
 
         /// <summary>True when data can be read without waiting.</summary>
-        public abstract bool c_NWB { get; }
+        public abstract bool DataAvailable { get; }
 
         /// <summary>The terminal's columns.</summary>
-        public abstract int c_GTU { get; }
+        public abstract int Columns { get; }
 
         /// <summary>The terminal's rows.</summary>
-        public abstract int c_HTU { get; }
+        public abstract int Rows { get; }
 
         /// <summary>Whether the channel is open.</summary>
-        public abstract c_FRA c_LVB();
+        public abstract ChannelState GetState();
 
         /// <summary>Waits up to timeout microseconds for data.</summary>
-        public abstract c_HRA c_NVB(int timeout);
+        public abstract PollResult Poll(int timeout);
 
         /// <summary>Sends bytes; returns the count sent.</summary>
-        public abstract int c_DWB(byte[] buffer, int offset, int count);
+        public abstract int Write(byte[] buffer, int offset, int count);
 
         /// <summary>Reads bytes, waiting for them; returns 0 once the channel has closed.</summary>
-        public abstract int c_FWB(byte[] buffer, int offset, int count);
+        public abstract int Read(byte[] buffer, int offset, int count);
 
         /// <summary>Sets the terminal size and tells the remote side.</summary>
-        public abstract void c_PTU(int columns, int rows);
+        public abstract void SetTerminalSize(int columns, int rows);
 
         /// <summary>Sends a break.</summary>
-        public abstract void c_QTU(int duration);
+        public abstract void SendBreak(int duration);
 
         /// <summary>Closes the channel.</summary>
-        public abstract void c_JWB();
+        public abstract void Close();
     }
 
     /// <summary>The kind of a terminal channel.</summary>
-    internal enum c_GRA
+    internal enum TerminalChannelKind
     {
         /// <summary>An interactive shell.</summary>
-        c_HGB
+        Shell
     }
 
     /// <summary>The result of waiting for data.</summary>
-    internal enum c_HRA
+    internal enum PollResult
     {
         Ready,
         Timeout,
@@ -59,7 +59,7 @@ namespace ComponentPro.Net.Terminal
     }
 
     /// <summary>The state of a channel.</summary>
-    internal enum c_FRA
+    internal enum ChannelState
     {
         Open,
         Closed

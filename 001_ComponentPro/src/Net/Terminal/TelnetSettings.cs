@@ -3,16 +3,16 @@ namespace ComponentPro.Net.Terminal
     /// <summary>
     /// The settings of a telnet channel.
     /// </summary>
-    internal class c_MSA
+    internal class TelnetSettings
     {
         /// <summary>The terminal type sent to the server.</summary>
-        internal string c_HZU;
+        internal string TerminalType;
 
         /// <summary>Whether typed text is echoed locally (the server's echo is then refused).</summary>
-        internal bool c_O5U;
+        internal bool LocalEcho;
 
         /// <summary>What a break sends.</summary>
-        internal BreakSequence c_N8U;
+        internal BreakSequence BreakSequence;
     }
 
     /// <summary>

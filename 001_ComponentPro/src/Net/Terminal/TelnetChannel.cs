@@ -12,7 +12,7 @@ namespace ComponentPro.Net.Terminal {
   /// are parsed out so that only user data reaches callers. Option state is kept per option code,
   /// with separate WILL and DO sides.
   /// </summary>
-  internal class c_VSA : c_ERA {
+  internal class TelnetChannel : TerminalChannel {
     #region TELNET negotiation constants
 
     private const byte Delete = 127;                 /* delete character */
@@ -61,10 +61,10 @@ namespace ComponentPro.Net.Terminal {
     /// </summary>
     private static int instanceCounter;
     private readonly int instanceId;
-    private readonly ComponentPro.Net.Terminal.c_GRA channelKind;
-    private readonly c_MSA settings;
+    private readonly TerminalChannelKind channelKind;
+    private readonly TelnetSettings settings;
 
-    private ComponentPro.Net.Terminal.TelnetClient client;
+    private TelnetClient client;
     private c_Y channel;
 
     private int columns;
@@ -134,12 +134,12 @@ namespace ComponentPro.Net.Terminal {
 
       #endregion
 
-      public OptionNegotiation(c_VSA.TelnetOption option) {
+      public OptionNegotiation(TelnetChannel.TelnetOption option) {
         this.option = option;
       }
 
       private OptionState optionState = OptionState.None;
-      protected c_VSA.TelnetOption option;
+      protected TelnetChannel.TelnetOption option;
     }
     #endregion
 
@@ -163,7 +163,7 @@ namespace ComponentPro.Net.Terminal {
 
       #endregion
 
-      public WillNegotiation(c_VSA.TelnetOption option) : base(option) {
+      public WillNegotiation(TelnetChannel.TelnetOption option) : base(option) {
       }
     }
     #endregion
@@ -188,7 +188,7 @@ namespace ComponentPro.Net.Terminal {
 
       #endregion
 
-      public DoNegotiation(c_VSA.TelnetOption option) : base(option) {
+      public DoNegotiation(TelnetChannel.TelnetOption option) : base(option) {
       }
     }
     #endregion
@@ -284,46 +284,46 @@ namespace ComponentPro.Net.Terminal {
     private static readonly byte[] CtrlXSequence = { 24 };
     private static readonly byte[] CtrlZSequence = { 26 };
 
-    public const string c_EPV = "DEC-VT100";
+    public const string DefaultTerminalType = "DEC-VT100";
 
-    public const int c_FPV = 80;
-    public const int c_GPV = 25;
+    public const int DefaultColumns = 80;
+    public const int DefaultRows = 25;
 
-    public const int c_ZPV = 38400;
-    public const int c_AQV = 38400;
+    public const int TransmitSpeed = 38400;
+    public const int ReceiveSpeed = 38400;
 
-    internal c_VSA(
+    internal TelnetChannel(
       c_X proxy,
       TelnetClient client)
       : this(
         proxy,
         client,
-        ComponentPro.Net.Terminal.c_GRA.c_HGB,
+        TerminalChannelKind.Shell,
         null,
         -1,
         -1) {
     }
 
-    internal c_VSA(
+    internal TelnetChannel(
       c_X proxy,
       TelnetClient client,
-      c_MSA settings,
+      TelnetSettings settings,
       int columns,
       int rows)
       : this(
         proxy,
         client,
-        ComponentPro.Net.Terminal.c_GRA.c_HGB,
+        TerminalChannelKind.Shell,
         settings,
         columns,
         rows) {
     }
 
-    private c_VSA(
+    private TelnetChannel(
       c_X proxy,
       TelnetClient client,
-      c_GRA channelKind,
-      c_MSA settings,
+      TerminalChannelKind channelKind,
+      TelnetSettings settings,
       int columns,
       int rows) {
       instanceId = Interlocked.Increment(ref instanceCounter);
@@ -332,18 +332,18 @@ namespace ComponentPro.Net.Terminal {
       this.channelKind = channelKind;
 
       // A negative size selects the default of 80 columns by 25 rows. Zero is kept as given.
-      this.columns = (columns < 0) ? c_FPV : columns;
-      this.rows = (rows < 0) ? c_GPV : rows;
+      this.columns = (columns < 0) ? DefaultColumns : columns;
+      this.rows = (rows < 0) ? DefaultRows : rows;
       this.settings = settings;
 
       if(settings != null) {
-        this.terminalType = settings.c_HZU;
-        this.localEcho = settings.c_O5U;
+        this.terminalType = settings.TerminalType;
+        this.localEcho = settings.LocalEcho;
       }
 
       // An empty or whitespace-only terminal type falls back to the default name.
       if(this.terminalType == null || this.terminalType.Trim().Length == 0) {
-        this.terminalType = c_EPV;
+        this.terminalType = DefaultTerminalType;
       }
 
       string proxyDescription = (proxy != null) ? proxy.ToString() : "NONE";
@@ -356,7 +356,7 @@ namespace ComponentPro.Net.Terminal {
       this.channel = proxy.c_MVB();
       this.channel.c_MWB = client.Timeout;
 
-      c_Q4B(TraceEventType.Information,
+      WriteTrace(TraceEventType.Information,
         c_OJ.Assert,
         "Connecting to {0}:{1} through proxy {4} [{2} v{3} (Evaluation Version)].",
         client.ServerName, client.ServerPort,
@@ -391,18 +391,18 @@ namespace ComponentPro.Net.Terminal {
     }
 
     private void LogError(Exception error) {
-      c_Q4B(TraceEventType.Error, c_OJ.Assert, error.ToString());
+      WriteTrace(TraceEventType.Error, c_OJ.Assert, error.ToString());
     }
 
-    internal void c_Q4B(TraceEventType eventType, c_OJ category, string message) {
+    internal void WriteTrace(TraceEventType eventType, c_OJ category, string message) {
       XTrace.WriteLine(this, eventType, category.ToString(), message);
     }
 
-    internal void c_Q4B(TraceEventType eventType, c_OJ category, string format, params object[] args) {
+    internal void WriteTrace(TraceEventType eventType, c_OJ category, string format, params object[] args) {
       XTrace.WriteLine(this, eventType, category.ToString(), format, args);
     }
 
-    internal void c_Q4B(
+    internal void WriteTrace(
       TraceEventType eventType,
       c_OJ category,
       string message,
@@ -447,22 +447,22 @@ namespace ComponentPro.Net.Terminal {
       return false;
     }
 
-    public override ComponentPro.Net.Terminal.c_GRA c_LGB {
+    public override TerminalChannelKind Kind {
       get { return channelKind; }
     }
 
-    public override int c_LWB {
+    public override int Available {
       get {
         // Waits up to 100 ms. The result is 1 only when user data, not just Telnet commands, is
         // ready to read.
-        if(c_NVB(100) == c_HRA.Ready) {
+        if(Poll(100) == PollResult.Ready) {
           return 1;
         }
         return 0;
       }
     }
 
-    public override bool c_NWB {
+    public override bool DataAvailable {
       get {
         if(bufferPosition < bufferLength) {
           return true;
@@ -471,27 +471,27 @@ namespace ComponentPro.Net.Terminal {
         if(current == null) {
           return false;
         }
-        return current.c_NWB;
+        return current.DataAvailable;
       }
     }
 
-    public override int c_GTU {
+    public override int Columns {
       get { return columns; }
     }
 
-    public override int c_HTU {
+    public override int Rows {
       get { return rows; }
     }
 
-    public override c_FRA c_LVB() {
+    public override ChannelState GetState() {
       c_Y current = channel;
-      if(current == null || current.c_LVB() == c_W.Closed) {
-        return c_FRA.Closed;
+      if(current == null || current.GetState() == c_W.Closed) {
+        return ChannelState.Closed;
       }
-      return c_FRA.Open;
+      return ChannelState.Open;
     }
 
-    public override c_HRA c_NVB(int timeout) {
+    public override PollResult Poll(int timeout) {
       int start = Environment.TickCount;
       int remaining = timeout;
       bool received = false;
@@ -503,18 +503,18 @@ namespace ComponentPro.Net.Terminal {
           try {
             c_Y current = channel;
             if(current == null) {
-              return c_HRA.Closed;
+              return PollResult.Closed;
             }
 
-            if(!current.c_NVB(remaining, SelectMode.SelectRead)) {
-              return c_HRA.Timeout;
+            if(!current.Poll(remaining, SelectMode.SelectRead)) {
+              return PollResult.Timeout;
             }
 
             received = true;
             bufferPosition = 0;
             bufferLength = ReceiveData(receiveBuffer, 0, receiveBuffer.Length);
             if(bufferLength == 0) {
-              return c_HRA.Closed;
+              return PollResult.Closed;
             }
           } catch(SocketException x) {
             throw LogError(x);
@@ -529,9 +529,9 @@ namespace ComponentPro.Net.Terminal {
         // buffer that holds only negotiation.
         while(bufferPosition < bufferLength) {
           if(IsDataAvailable(receiveBuffer, bufferPosition, bufferLength)) {
-            return c_HRA.Ready;
+            return PollResult.Ready;
           }
-          c_LRV(receiveBuffer, ref bufferPosition, bufferLength, null, ref unused, ref unused);
+          ParseCommand(receiveBuffer, ref bufferPosition, bufferLength, null, ref unused, ref unused);
         }
 
         int elapsed = (Environment.TickCount - start) * 1000;
@@ -539,7 +539,7 @@ namespace ComponentPro.Net.Terminal {
           remaining = timeout - elapsed;
         } else {
           if(received) {
-            return c_HRA.Timeout;
+            return PollResult.Timeout;
           }
           // If nothing was received within the timeout, one more poll with a 1 ms wait is made
           // before giving up.
@@ -548,7 +548,7 @@ namespace ComponentPro.Net.Terminal {
       }
     }
 
-    public override int c_DWB(byte[] buffer, int offset, int count) {
+    public override int Write(byte[] buffer, int offset, int count) {
       if(buffer == null) {
         throw new ArgumentNullException("buffer");
       }
@@ -575,9 +575,9 @@ namespace ComponentPro.Net.Terminal {
       }
 
       try {
-        int sent = current.c_DWB(buffer, offset, count, flags);
-        c_Q4B(TraceEventType.Verbose, c_OJ.Assert, "Sent {0} byte(s) of data.", sent);
-        c_Q4B(TraceEventType.Transfer, c_OJ.Assert, "Sent data: ", buffer, offset, sent);
+        int sent = current.Write(buffer, offset, count, flags);
+        WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Sent {0} byte(s) of data.", sent);
+        WriteTrace(TraceEventType.Transfer, c_OJ.Assert, "Sent data: ", buffer, offset, sent);
         return sent;
       } catch(SocketException x) {
         throw LogError(x);
@@ -587,7 +587,7 @@ namespace ComponentPro.Net.Terminal {
       }
     }
 
-    public override int c_FWB(byte[] buffer, int offset, int count) {
+    public override int Read(byte[] buffer, int offset, int count) {
       if(buffer == null) {
         throw new ArgumentNullException("buffer");
       }
@@ -609,11 +609,11 @@ namespace ComponentPro.Net.Terminal {
       if(bufferPosition == bufferLength) {
         bool waiting = true;
         while(waiting) {
-          switch(c_NVB(60000000)) {
-          case c_HRA.Ready:
+          switch(Poll(60000000)) {
+          case PollResult.Ready:
             waiting = false;
             break;
-          case c_HRA.Closed:
+          case PollResult.Closed:
             return 0;
           }
         }
@@ -623,7 +623,7 @@ namespace ComponentPro.Net.Terminal {
       while(read < count) {
         // A command left unfinished by the previous read is completed first.
         if(state != ParserState.Data) {
-          c_LRV(receiveBuffer, ref bufferPosition, bufferLength, buffer, ref offset, ref read);
+          ParseCommand(receiveBuffer, ref bufferPosition, bufferLength, buffer, ref offset, ref read);
         }
 
         // Plain data is copied in runs up to the next IAC, so the parser only sees command
@@ -646,12 +646,12 @@ namespace ComponentPro.Net.Terminal {
         }
 
         if(read < count) {
-          c_LRV(receiveBuffer, ref bufferPosition, bufferLength, buffer, ref offset, ref read);
+          ParseCommand(receiveBuffer, ref bufferPosition, bufferLength, buffer, ref offset, ref read);
         }
 
         // Once the buffer is drained, any partial result is returned unless more data arrives
         // within 100 ms.
-        if(bufferPosition == bufferLength && c_NVB(100) != c_HRA.Ready) {
+        if(bufferPosition == bufferLength && Poll(100) != PollResult.Ready) {
           return read;
         }
       }
@@ -666,9 +666,9 @@ namespace ComponentPro.Net.Terminal {
       }
 
       try {
-        int received = current.c_FWB(buffer, offset, count, SocketFlags.None);
-        c_Q4B(TraceEventType.Verbose, c_OJ.Assert, "Received {0} byte(s) of data.", received);
-        c_Q4B(TraceEventType.Transfer, c_OJ.Assert, "Received data: ", buffer, offset, received);
+        int received = current.Read(buffer, offset, count, SocketFlags.None);
+        WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Received {0} byte(s) of data.", received);
+        WriteTrace(TraceEventType.Transfer, c_OJ.Assert, "Received data: ", buffer, offset, received);
         return received;
       } catch(SocketException x) {
         throw LogError(x);
@@ -678,11 +678,11 @@ namespace ComponentPro.Net.Terminal {
       }
     }
 
-    public override void c_PTU(int columns, int rows) {
+    public override void SetTerminalSize(int columns, int rows) {
       this.columns = columns;
       this.rows = rows;
 
-      c_Q4B(TraceEventType.Verbose, c_OJ.Assert, "Set terminal size to {0}x{1}.", columns, rows);
+      WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Set terminal size to {0}x{1}.", columns, rows);
 
       OptionNegotiation windowSize = GetOption(OptionWindowSize).WillSide;
       // If the peer already agreed to NAWS, the new size is sent directly. Otherwise NAWS is
@@ -695,8 +695,8 @@ namespace ComponentPro.Net.Terminal {
       RequestOption(windowSize);
     }
 
-    public override void c_QTU(int duration) {
-      c_Q4B(TraceEventType.Verbose, c_OJ.Assert, "Send BREAK.");
+    public override void SendBreak(int duration) {
+      WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Send BREAK.");
 
       // Without settings, the standard Telnet IAC BREAK command is sent.
       if(settings == null) {
@@ -704,7 +704,7 @@ namespace ComponentPro.Net.Terminal {
         return;
       }
 
-      switch(settings.c_N8U) {
+      switch(settings.BreakSequence) {
       case BreakSequence.BreakCharacter:
         SendData(BreakCharacterSequence, 0, BreakCharacterSequence.Length, SocketFlags.None);
         break;
@@ -727,11 +727,11 @@ namespace ComponentPro.Net.Terminal {
     /// The field is cleared before closing so that later calls see a null channel and report closed
     /// or throw ObjectDisposedException. Calling this again does nothing.
     /// </summary>
-    public override void c_JWB() {
+    public override void Close() {
       c_Y current = channel;
       if(current != null) {
         channel = null;
-        current.c_JWB();
+        current.Close();
       }
     }
 
@@ -741,7 +741,7 @@ namespace ComponentPro.Net.Terminal {
     /// continues on the next call. When output is null, the caller must have checked
     /// IsDataAvailable first, because the IAC IAC and EC branches write to output.
     /// </summary>
-    public void c_LRV(byte[] buffer, ref int index, int end, byte[] output, ref int offset, ref int count) {
+    public void ParseCommand(byte[] buffer, ref int index, int end, byte[] output, ref int offset, ref int count) {
       while(index < end) {
         OptionNegotiation negotiation;
         byte b = buffer[index++];
@@ -844,7 +844,7 @@ namespace ComponentPro.Net.Terminal {
           // No reply is sent to WONT or DONT. The option is only marked refused, which lets
           // RequestOption ask for it again later.
           negotiation.State = OptionState.Refused;
-          c_Q4B(TraceEventType.Verbose, c_OJ.Assert, "Received {0} option refuse for: {1}.",
+          WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Received {0} option refuse for: {1}.",
             negotiation.Counterpart.RefuseName, negotiation.Name);
           state = ParserState.Data;
           return;
@@ -881,7 +881,7 @@ namespace ComponentPro.Net.Terminal {
             state = ParserState.SubnegotiationData;
             break;
           default:
-            c_Q4B(TraceEventType.Error, c_OJ.Assert,
+            WriteTrace(TraceEventType.Error, c_OJ.Assert,
               "Unexpected byte ({0:X2}) received during option subnegotiation.", b);
             state = ParserState.Data;
             break;
@@ -914,12 +914,12 @@ namespace ComponentPro.Net.Terminal {
       case OptionState.Refused:
         NegotiationBuffer[1] = negotiation.AcceptCommand;
         NegotiationBuffer[2] = negotiation.Code;
-        c_Q4B(TraceEventType.Verbose, c_OJ.Assert, "Accepting {0} option request for: {1}.",
+        WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Accepting {0} option request for: {1}.",
           negotiation.Counterpart.AcceptName, negotiation.Name);
         SendData(NegotiationBuffer, 0, 3, SocketFlags.None);
         break;
       case OptionState.Requested:
-        c_Q4B(TraceEventType.Verbose, c_OJ.Assert, "Received {0} option acknowledge for: {1}.",
+        WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Received {0} option acknowledge for: {1}.",
           negotiation.Counterpart.AcceptName, negotiation.Name);
         break;
       }
@@ -932,7 +932,7 @@ namespace ComponentPro.Net.Terminal {
     private void RefuseOption(OptionNegotiation negotiation) {
       NegotiationBuffer[1] = negotiation.RefuseCommand;
       NegotiationBuffer[2] = negotiation.Code;
-      c_Q4B(TraceEventType.Verbose, c_OJ.Assert, "Refusing {0} option request for: {1}.",
+      WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Refusing {0} option request for: {1}.",
         negotiation.Counterpart.AcceptName, negotiation.Name);
       SendData(NegotiationBuffer, 0, 3, SocketFlags.None);
       negotiation.State = OptionState.Refused;
@@ -953,7 +953,7 @@ namespace ComponentPro.Net.Terminal {
 
       NegotiationBuffer[1] = negotiation.AcceptCommand;
       NegotiationBuffer[2] = negotiation.Code;
-      c_Q4B(TraceEventType.Verbose, c_OJ.Assert, "Requesting {0} option for: {1}.",
+      WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Requesting {0} option for: {1}.",
         negotiation.AcceptName, negotiation.Name);
       SendData(NegotiationBuffer, 0, 3, SocketFlags.None);
       negotiation.State = OptionState.Requested;
@@ -974,7 +974,7 @@ namespace ComponentPro.Net.Terminal {
         string type = WriteTerminalType(NegotiationBuffer, ref length, false);
         NegotiationBuffer[length++] = Iac;
         NegotiationBuffer[length++] = Se;
-        c_Q4B(TraceEventType.Verbose, c_OJ.Assert, "Sending Terminal Type IS Subnegotiation ({0}).", type);
+        WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Sending Terminal Type IS Subnegotiation ({0}).", type);
         SendData(NegotiationBuffer, 0, length, SocketFlags.None);
         return;
 
@@ -985,7 +985,7 @@ namespace ComponentPro.Net.Terminal {
         string size = WriteWindowSize(NegotiationBuffer, ref length, false);
         NegotiationBuffer[length++] = Iac;
         NegotiationBuffer[length++] = Se;
-        c_Q4B(TraceEventType.Verbose, c_OJ.Assert, "Sending Subnegotiation About Window Size ({0}).", size);
+        WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Sending Subnegotiation About Window Size ({0}).", size);
         SendData(NegotiationBuffer, 0, length, SocketFlags.None);
         return;
 
@@ -997,7 +997,7 @@ namespace ComponentPro.Net.Terminal {
         string speed = WriteTerminalSpeed(NegotiationBuffer, ref length, false);
         NegotiationBuffer[length++] = Iac;
         NegotiationBuffer[length++] = Se;
-        c_Q4B(TraceEventType.Verbose, c_OJ.Assert, "Sending Terminal Speed IS Subnegotiation ({0}).", speed);
+        WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Sending Terminal Speed IS Subnegotiation ({0}).", speed);
         SendData(NegotiationBuffer, 0, length, SocketFlags.None);
         return;
       }
@@ -1046,7 +1046,7 @@ namespace ComponentPro.Net.Terminal {
 
     private string WriteTerminalSpeed(byte[] buffer, ref int index, bool escapeSe) {
       // Sent as "38400,38400": transmit speed, then receive speed.
-      string speed = string.Format("{0},{1}", c_ZPV, c_AQV);
+      string speed = string.Format("{0},{1}", TransmitSpeed, ReceiveSpeed);
       byte[] bytes = c_L.c_EQB.GetBytes(speed);
       Array.Copy(bytes, 0, buffer, index, bytes.Length);
       index += bytes.Length;

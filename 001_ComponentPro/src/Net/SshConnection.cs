@@ -18,9 +18,9 @@ namespace ComponentPro.Net
         /// </summary>
         public static string ReadGreeting(WebProxyEx proxy, string host, int port, int timeout)
         {
-            c_Y socket = (proxy ?? new WebProxyEx()).c_MVB();
-            socket.c_MWB = timeout;
-            socket.c_PVB(host, port);
+            NetworkSocket socket = (proxy ?? new WebProxyEx()).CreateSocket();
+            socket.Timeout = timeout;
+            socket.Connect(host, port);
             try
             {
                 StringBuilder line = new StringBuilder();

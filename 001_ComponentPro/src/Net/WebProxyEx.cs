@@ -3,7 +3,7 @@ namespace ComponentPro.Net
     /// <summary>
     /// Proxy settings for a connection. With no Server set (or ProxyType None), connections go directly.
     /// </summary>
-    public class WebProxyEx : c_X
+    public class WebProxyEx : ProxyBase
     {
         private string _server = "";
 
@@ -20,9 +20,9 @@ namespace ComponentPro.Net
         public ProxyType ProxyType { get; set; }
         public ProxyAuthenticationMethod AuthenticationMethod { get; set; }
 
-        internal override c_Y c_MVB()
+        internal override NetworkSocket CreateSocket()
         {
-            return _server.Length == 0 || ProxyType == ProxyType.None ? new c_YA() : new c_YA(this);
+            return _server.Length == 0 || ProxyType == ProxyType.None ? new TcpSocket() : new TcpSocket(this);
         }
 
         public override string ToString()

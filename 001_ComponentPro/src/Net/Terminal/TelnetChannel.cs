@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 
 using ComponentPro.Diagnostics;
@@ -65,7 +66,7 @@ namespace ComponentPro.Net.Terminal {
     private readonly TelnetSettings settings;
 
     private TelnetClient client;
-    private c_Y channel;
+    private NetworkSocket channel;
 
     private int columns;
     private int rows;
@@ -293,7 +294,7 @@ namespace ComponentPro.Net.Terminal {
     public const int ReceiveSpeed = 38400;
 
     internal TelnetChannel(
-      c_X proxy,
+      ProxyBase proxy,
       TelnetClient client)
       : this(
         proxy,
@@ -305,7 +306,7 @@ namespace ComponentPro.Net.Terminal {
     }
 
     internal TelnetChannel(
-      c_X proxy,
+      ProxyBase proxy,
       TelnetClient client,
       TelnetSettings settings,
       int columns,
@@ -320,7 +321,7 @@ namespace ComponentPro.Net.Terminal {
     }
 
     private TelnetChannel(
-      c_X proxy,
+      ProxyBase proxy,
       TelnetClient client,
       TerminalChannelKind channelKind,
       TelnetSettings settings,
@@ -353,8 +354,8 @@ namespace ComponentPro.Net.Terminal {
         proxy = new WebProxyEx();
       }
 
-      this.channel = proxy.c_MVB();
-      this.channel.c_MWB = client.Timeout;
+      this.channel = proxy.CreateSocket();
+      this.channel.Timeout = client.Timeout;
 
       WriteTrace(TraceEventType.Information,
         c_OJ.Assert,
@@ -363,13 +364,13 @@ namespace ComponentPro.Net.Terminal {
         "UltimateTelnet", GetType().Assembly.GetName().Version, proxyDescription);
 
       try {
-        this.channel.c_PVB(client.ServerName, client.ServerPort);
+        this.channel.Connect(client.ServerName, client.ServerPort);
 
-        ComponentPro.Net.c_YA tcpSocket = this.channel as ComponentPro.Net.c_YA;
+        TcpSocket tcpSocket = this.channel as TcpSocket;
         if(tcpSocket != null) {
           // OutOfBandInline puts urgent data (which Telnet uses with DataMark) into the normal
           // stream, where the parser can see it.
-          tcpSocket.c_S2B.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.OutOfBandInline, 1);
+          tcpSocket.Socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.OutOfBandInline, 1);
         }
       } catch(SocketException x) {
         throw LogError(x);
@@ -387,7 +388,7 @@ namespace ComponentPro.Net.Terminal {
 
     private Exception LogError(SocketException error) {
       LogError((Exception)error);
-      return new TelnetException(c_MK.c_S6B(error), error);
+      return new TelnetException(SocketErrorMessage.Format(error), error);
     }
 
     private void LogError(Exception error) {
@@ -467,7 +468,7 @@ namespace ComponentPro.Net.Terminal {
         if(bufferPosition < bufferLength) {
           return true;
         }
-        c_Y current = channel;
+        NetworkSocket current = channel;
         if(current == null) {
           return false;
         }
@@ -484,8 +485,8 @@ namespace ComponentPro.Net.Terminal {
     }
 
     public override ChannelState GetState() {
-      c_Y current = channel;
-      if(current == null || current.GetState() == c_W.Closed) {
+      NetworkSocket current = channel;
+      if(current == null || current.GetState() == SocketState.Closed) {
         return ChannelState.Closed;
       }
       return ChannelState.Open;
@@ -501,7 +502,7 @@ namespace ComponentPro.Net.Terminal {
         // closed the connection.
         if(bufferPosition == bufferLength) {
           try {
-            c_Y current = channel;
+            NetworkSocket current = channel;
             if(current == null) {
               return PollResult.Closed;
             }
@@ -569,7 +570,7 @@ namespace ComponentPro.Net.Terminal {
     }
 
     private int SendData(byte[] buffer, int offset, int count, SocketFlags flags) {
-      c_Y current = channel;
+      NetworkSocket current = channel;
       if(current == null) {
         throw new ObjectDisposedException("Telnet channel has been already closed.");
       }
@@ -660,7 +661,7 @@ namespace ComponentPro.Net.Terminal {
     }
 
     private int ReceiveData(byte[] buffer, int offset, int count) {
-      c_Y current = channel;
+      NetworkSocket current = channel;
       if(current == null) {
         throw new ObjectDisposedException("Telnet channel has been already closed.");
       }
@@ -728,7 +729,7 @@ namespace ComponentPro.Net.Terminal {
     /// or throw ObjectDisposedException. Calling this again does nothing.
     /// </summary>
     public override void Close() {
-      c_Y current = channel;
+      NetworkSocket current = channel;
       if(current != null) {
         channel = null;
         current.Close();
@@ -1038,7 +1039,7 @@ namespace ComponentPro.Net.Terminal {
     /// negotiation buffer.
     /// </summary>
     private string WriteTerminalType(byte[] buffer, ref int index, bool escapeSe) {
-      byte[] bytes = c_L.c_EQB.GetBytes(terminalType);
+      byte[] bytes = Encoding.ASCII.GetBytes(terminalType);
       Array.Copy(bytes, 0, buffer, index, bytes.Length);
       index += bytes.Length;
       return terminalType;
@@ -1047,7 +1048,7 @@ namespace ComponentPro.Net.Terminal {
     private string WriteTerminalSpeed(byte[] buffer, ref int index, bool escapeSe) {
       // Sent as "38400,38400": transmit speed, then receive speed.
       string speed = string.Format("{0},{1}", TransmitSpeed, ReceiveSpeed);
-      byte[] bytes = c_L.c_EQB.GetBytes(speed);
+      byte[] bytes = Encoding.ASCII.GetBytes(speed);
       Array.Copy(bytes, 0, buffer, index, bytes.Length);
       index += bytes.Length;
       return speed;

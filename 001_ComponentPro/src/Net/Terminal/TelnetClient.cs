@@ -7,7 +7,7 @@ namespace ComponentPro.Net.Terminal
     /// </summary>
     internal class TelnetClient : ITerminalClient
     {
-        private c_X _proxy;
+        private ProxyBase _proxy;
 
         internal TelnetClient(string serverName, int serverPort)
         {
@@ -25,7 +25,7 @@ namespace ComponentPro.Net.Terminal
         internal AsyncOperation c_X3B { get; set; }
 
         /// <summary>Sets the proxy to connect through.</summary>
-        internal void c_JLU(c_X proxy)
+        internal void c_JLU(ProxyBase proxy)
         {
             _proxy = proxy;
         }
@@ -45,12 +45,12 @@ namespace ComponentPro.Net.Terminal
     /// </summary>
     internal class TelnetConnection
     {
-        internal readonly c_X Proxy;
+        internal readonly ProxyBase Proxy;
         internal readonly TelnetSettings Settings;
         internal readonly int Columns;
         internal readonly int Rows;
 
-        internal TelnetConnection(c_X proxy, TelnetSettings settings, int columns, int rows)
+        internal TelnetConnection(ProxyBase proxy, TelnetSettings settings, int columns, int rows)
         {
             Proxy = proxy;
             Settings = settings;

@@ -97,7 +97,7 @@ namespace ComponentPro.Net.Terminal
                 throw new ArgumentException("Argument cannot be empty.", "serverName");
             }
 
-            if (!c_YA.c_G8B(serverName))
+            if (!TcpSocket.IsValidHostName(serverName))
             {
                 throw new ArgumentException("Hostname is invalid.", "serverName");
             }

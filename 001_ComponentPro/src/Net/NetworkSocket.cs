@@ -5,19 +5,19 @@ namespace ComponentPro.Net
     /// <summary>
     /// A connected byte socket that the protocol channels use.
     /// </summary>
-    internal abstract class c_Y
+    internal abstract class NetworkSocket
     {
         /// <summary>The time-out in milliseconds for connecting; -1 waits forever.</summary>
-        public int c_MWB { get; set; }
+        public int Timeout { get; set; }
 
         /// <summary>Connects to the host and port.</summary>
-        public abstract void c_PVB(string host, int port);
+        public abstract void Connect(string host, int port);
 
         /// <summary>True when data can be read without waiting.</summary>
         public abstract bool DataAvailable { get; }
 
         /// <summary>The socket's state.</summary>
-        public abstract c_W GetState();
+        public abstract SocketState GetState();
 
         /// <summary>Waits up to microSeconds for the socket to be ready in the given mode.</summary>
         public abstract bool Poll(int microSeconds, SelectMode mode);
@@ -33,7 +33,7 @@ namespace ComponentPro.Net
     }
 
     /// <summary>The state of a socket.</summary>
-    internal enum c_W
+    internal enum SocketState
     {
         Connected,
         Closed

@@ -3,8 +3,8 @@ namespace ComponentPro.Net
     /// <summary>
     /// The base of the proxy settings: it makes the socket a channel connects with.
     /// </summary>
-    public abstract class c_X
+    public abstract class ProxyBase
     {
-        internal abstract c_Y c_MVB();
+        internal abstract NetworkSocket CreateSocket();
     }
 }

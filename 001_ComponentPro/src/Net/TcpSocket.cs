@@ -9,33 +9,33 @@ namespace ComponentPro.Net
     /// <summary>
     /// A TCP socket; with a proxy, it connects through the proxy server (SOCKS4, SOCKS5 or HTTP CONNECT).
     /// </summary>
-    internal class c_YA : c_Y
+    internal class TcpSocket : NetworkSocket
     {
         private readonly WebProxyEx _proxy;
         private Socket _socket;
 
-        public c_YA()
+        public TcpSocket()
         {
         }
 
-        public c_YA(WebProxyEx proxy)
+        public TcpSocket(WebProxyEx proxy)
         {
             _proxy = proxy;
         }
 
         /// <summary>The underlying socket, once connected.</summary>
-        public Socket c_S2B
+        public Socket Socket
         {
             get { return _socket; }
         }
 
         /// <summary>Whether the text is a valid host name or IP address.</summary>
-        public static bool c_G8B(string host)
+        public static bool IsValidHostName(string host)
         {
             return Uri.CheckHostName(host) != UriHostNameType.Unknown;
         }
 
-        public override void c_PVB(string host, int port)
+        public override void Connect(string host, int port)
         {
             Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             try
@@ -43,10 +43,10 @@ namespace ComponentPro.Net
                 IAsyncResult result = _proxy == null
                     ? socket.BeginConnect(host, port, null, null)
                     : socket.BeginConnect(_proxy.Server, _proxy.Port, null, null);
-                if (!result.AsyncWaitHandle.WaitOne(c_MWB > 0 ? c_MWB : -1))
+                if (!result.AsyncWaitHandle.WaitOne(Timeout > 0 ? Timeout : -1))
                     throw new SocketException((int)SocketError.TimedOut);
                 socket.EndConnect(result);
-                socket.ReceiveTimeout = c_MWB > 0 ? c_MWB : 0;
+                socket.ReceiveTimeout = Timeout > 0 ? Timeout : 0;
                 if (_proxy != null)
                 {
                     if (_proxy.ProxyType == ProxyType.Socks4)
@@ -151,9 +151,9 @@ namespace ComponentPro.Net
             get { return _socket != null && _socket.Available > 0; }
         }
 
-        public override c_W GetState()
+        public override SocketState GetState()
         {
-            return _socket != null && _socket.Connected ? c_W.Connected : c_W.Closed;
+            return _socket != null && _socket.Connected ? SocketState.Connected : SocketState.Closed;
         }
 
         public override bool Poll(int microSeconds, SelectMode mode)

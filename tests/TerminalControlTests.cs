@@ -93,7 +93,7 @@ public class TerminalControlTests
             Local.Pump(() => completed != null);
 
             Assert.Contains("Permission denied", completed.Error.Message);
-            Assert.Equal(ShellSessionState.Disconnected, tc.c_VQB);
+            Assert.Equal(ShellSessionState.Disconnected, tc.SessionState);
         }
     }
 

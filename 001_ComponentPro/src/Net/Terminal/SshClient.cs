@@ -199,7 +199,7 @@ namespace ComponentPro.Net.Terminal
         public Task ConnectAsync(string serverName, int serverPort)
         {
             ValidateConnectArguments(serverName, serverPort);
-            return c_A.c_XMB(this, OnConnectCompleted, null, ExecuteAsyncMethod,
+            return AsyncMethodRunner.Start(this, OnConnectCompleted, null, ExecuteAsyncMethod,
                 (int)AsyncMethod.Connect, new object[] { serverName, serverPort });
         }
 
@@ -212,14 +212,14 @@ namespace ComponentPro.Net.Terminal
         /// <summary>Logs in with a private key on a worker thread; raises AuthenticateCompleted.</summary>
         public Task AuthenticateAsync(string userName, string password, SecureShellPrivateKey privateKey)
         {
-            return c_A.c_XMB(this, OnAuthenticateCompleted, null, ExecuteAsyncMethod,
+            return AsyncMethodRunner.Start(this, OnAuthenticateCompleted, null, ExecuteAsyncMethod,
                 (int)AsyncMethod.Authenticate, new object[] { userName, password, privateKey });
         }
 
         /// <summary>Disconnects on a worker thread; raises DisconnectCompleted.</summary>
         public Task DisconnectAsync()
         {
-            return c_A.c_XMB(this, OnDisconnectCompleted, null, ExecuteAsyncMethod,
+            return AsyncMethodRunner.Start(this, OnDisconnectCompleted, null, ExecuteAsyncMethod,
                 (int)AsyncMethod.Disconnect, new object[0]);
         }
 

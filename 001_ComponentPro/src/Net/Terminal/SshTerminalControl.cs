@@ -87,7 +87,7 @@ namespace ComponentPro.Net.Terminal
         /// <summary>Connects on a worker thread (closing any earlier connection); raises ConnectCompleted.</summary>
         public Task ConnectAsync(string serverName, int serverPort)
         {
-            return c_A.c_XMB(this, OnConnectCompleted, null, ExecuteAsyncMethod,
+            return AsyncMethodRunner.Start(this, OnConnectCompleted, null, ExecuteAsyncMethod,
                 (int)AsyncMethod.Connect, new object[] { serverName, serverPort });
         }
 
@@ -97,14 +97,14 @@ namespace ComponentPro.Net.Terminal
         /// </summary>
         public Task AuthenticateAsync(string userName, string password, SecureShellPrivateKey privateKey)
         {
-            return c_A.c_XMB(this, OnAuthenticateCompleted, null, ExecuteAsyncMethod,
+            return AsyncMethodRunner.Start(this, OnAuthenticateCompleted, null, ExecuteAsyncMethod,
                 (int)AsyncMethod.Authenticate, new object[] { userName, password, privateKey });
         }
 
         /// <summary>Closes the shell and the connection on a worker thread; raises DisconnectCompleted.</summary>
         public Task DisconnectAsync()
         {
-            return c_A.c_XMB(this, OnDisconnectCompleted, null, ExecuteAsyncMethod,
+            return AsyncMethodRunner.Start(this, OnDisconnectCompleted, null, ExecuteAsyncMethod,
                 (int)AsyncMethod.Disconnect, new object[0]);
         }
 

@@ -358,7 +358,7 @@ namespace ComponentPro.Net.Terminal {
       this.channel.Timeout = client.Timeout;
 
       WriteTrace(TraceEventType.Information,
-        c_OJ.Assert,
+        TraceCategory.Assert,
         "Connecting to {0}:{1} through proxy {4} [{2} v{3} (Evaluation Version)].",
         client.ServerName, client.ServerPort,
         "UltimateTelnet", GetType().Assembly.GetName().Version, proxyDescription);
@@ -392,20 +392,20 @@ namespace ComponentPro.Net.Terminal {
     }
 
     private void LogError(Exception error) {
-      WriteTrace(TraceEventType.Error, c_OJ.Assert, error.ToString());
+      WriteTrace(TraceEventType.Error, TraceCategory.Assert, error.ToString());
     }
 
-    internal void WriteTrace(TraceEventType eventType, c_OJ category, string message) {
+    internal void WriteTrace(TraceEventType eventType, TraceCategory category, string message) {
       XTrace.WriteLine(this, eventType, category.ToString(), message);
     }
 
-    internal void WriteTrace(TraceEventType eventType, c_OJ category, string format, params object[] args) {
+    internal void WriteTrace(TraceEventType eventType, TraceCategory category, string format, params object[] args) {
       XTrace.WriteLine(this, eventType, category.ToString(), format, args);
     }
 
     internal void WriteTrace(
       TraceEventType eventType,
-      c_OJ category,
+      TraceCategory category,
       string message,
       byte[] buffer, int offset, int count) {
       XTrace.WriteLine(this, eventType, category.ToString(), message, buffer, offset, count);
@@ -577,8 +577,8 @@ namespace ComponentPro.Net.Terminal {
 
       try {
         int sent = current.Write(buffer, offset, count, flags);
-        WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Sent {0} byte(s) of data.", sent);
-        WriteTrace(TraceEventType.Transfer, c_OJ.Assert, "Sent data: ", buffer, offset, sent);
+        WriteTrace(TraceEventType.Verbose, TraceCategory.Assert, "Sent {0} byte(s) of data.", sent);
+        WriteTrace(TraceEventType.Transfer, TraceCategory.Assert, "Sent data: ", buffer, offset, sent);
         return sent;
       } catch(SocketException x) {
         throw LogError(x);
@@ -668,8 +668,8 @@ namespace ComponentPro.Net.Terminal {
 
       try {
         int received = current.Read(buffer, offset, count, SocketFlags.None);
-        WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Received {0} byte(s) of data.", received);
-        WriteTrace(TraceEventType.Transfer, c_OJ.Assert, "Received data: ", buffer, offset, received);
+        WriteTrace(TraceEventType.Verbose, TraceCategory.Assert, "Received {0} byte(s) of data.", received);
+        WriteTrace(TraceEventType.Transfer, TraceCategory.Assert, "Received data: ", buffer, offset, received);
         return received;
       } catch(SocketException x) {
         throw LogError(x);
@@ -683,7 +683,7 @@ namespace ComponentPro.Net.Terminal {
       this.columns = columns;
       this.rows = rows;
 
-      WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Set terminal size to {0}x{1}.", columns, rows);
+      WriteTrace(TraceEventType.Verbose, TraceCategory.Assert, "Set terminal size to {0}x{1}.", columns, rows);
 
       OptionNegotiation windowSize = GetOption(OptionWindowSize).WillSide;
       // If the peer already agreed to NAWS, the new size is sent directly. Otherwise NAWS is
@@ -697,7 +697,7 @@ namespace ComponentPro.Net.Terminal {
     }
 
     public override void SendBreak(int duration) {
-      WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Send BREAK.");
+      WriteTrace(TraceEventType.Verbose, TraceCategory.Assert, "Send BREAK.");
 
       // Without settings, the standard Telnet IAC BREAK command is sent.
       if(settings == null) {
@@ -845,7 +845,7 @@ namespace ComponentPro.Net.Terminal {
           // No reply is sent to WONT or DONT. The option is only marked refused, which lets
           // RequestOption ask for it again later.
           negotiation.State = OptionState.Refused;
-          WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Received {0} option refuse for: {1}.",
+          WriteTrace(TraceEventType.Verbose, TraceCategory.Assert, "Received {0} option refuse for: {1}.",
             negotiation.Counterpart.RefuseName, negotiation.Name);
           state = ParserState.Data;
           return;
@@ -882,7 +882,7 @@ namespace ComponentPro.Net.Terminal {
             state = ParserState.SubnegotiationData;
             break;
           default:
-            WriteTrace(TraceEventType.Error, c_OJ.Assert,
+            WriteTrace(TraceEventType.Error, TraceCategory.Assert,
               "Unexpected byte ({0:X2}) received during option subnegotiation.", b);
             state = ParserState.Data;
             break;
@@ -915,12 +915,12 @@ namespace ComponentPro.Net.Terminal {
       case OptionState.Refused:
         NegotiationBuffer[1] = negotiation.AcceptCommand;
         NegotiationBuffer[2] = negotiation.Code;
-        WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Accepting {0} option request for: {1}.",
+        WriteTrace(TraceEventType.Verbose, TraceCategory.Assert, "Accepting {0} option request for: {1}.",
           negotiation.Counterpart.AcceptName, negotiation.Name);
         SendData(NegotiationBuffer, 0, 3, SocketFlags.None);
         break;
       case OptionState.Requested:
-        WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Received {0} option acknowledge for: {1}.",
+        WriteTrace(TraceEventType.Verbose, TraceCategory.Assert, "Received {0} option acknowledge for: {1}.",
           negotiation.Counterpart.AcceptName, negotiation.Name);
         break;
       }
@@ -933,7 +933,7 @@ namespace ComponentPro.Net.Terminal {
     private void RefuseOption(OptionNegotiation negotiation) {
       NegotiationBuffer[1] = negotiation.RefuseCommand;
       NegotiationBuffer[2] = negotiation.Code;
-      WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Refusing {0} option request for: {1}.",
+      WriteTrace(TraceEventType.Verbose, TraceCategory.Assert, "Refusing {0} option request for: {1}.",
         negotiation.Counterpart.AcceptName, negotiation.Name);
       SendData(NegotiationBuffer, 0, 3, SocketFlags.None);
       negotiation.State = OptionState.Refused;
@@ -954,7 +954,7 @@ namespace ComponentPro.Net.Terminal {
 
       NegotiationBuffer[1] = negotiation.AcceptCommand;
       NegotiationBuffer[2] = negotiation.Code;
-      WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Requesting {0} option for: {1}.",
+      WriteTrace(TraceEventType.Verbose, TraceCategory.Assert, "Requesting {0} option for: {1}.",
         negotiation.AcceptName, negotiation.Name);
       SendData(NegotiationBuffer, 0, 3, SocketFlags.None);
       negotiation.State = OptionState.Requested;
@@ -975,7 +975,7 @@ namespace ComponentPro.Net.Terminal {
         string type = WriteTerminalType(NegotiationBuffer, ref length, false);
         NegotiationBuffer[length++] = Iac;
         NegotiationBuffer[length++] = Se;
-        WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Sending Terminal Type IS Subnegotiation ({0}).", type);
+        WriteTrace(TraceEventType.Verbose, TraceCategory.Assert, "Sending Terminal Type IS Subnegotiation ({0}).", type);
         SendData(NegotiationBuffer, 0, length, SocketFlags.None);
         return;
 
@@ -986,7 +986,7 @@ namespace ComponentPro.Net.Terminal {
         string size = WriteWindowSize(NegotiationBuffer, ref length, false);
         NegotiationBuffer[length++] = Iac;
         NegotiationBuffer[length++] = Se;
-        WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Sending Subnegotiation About Window Size ({0}).", size);
+        WriteTrace(TraceEventType.Verbose, TraceCategory.Assert, "Sending Subnegotiation About Window Size ({0}).", size);
         SendData(NegotiationBuffer, 0, length, SocketFlags.None);
         return;
 
@@ -998,7 +998,7 @@ namespace ComponentPro.Net.Terminal {
         string speed = WriteTerminalSpeed(NegotiationBuffer, ref length, false);
         NegotiationBuffer[length++] = Iac;
         NegotiationBuffer[length++] = Se;
-        WriteTrace(TraceEventType.Verbose, c_OJ.Assert, "Sending Terminal Speed IS Subnegotiation ({0}).", speed);
+        WriteTrace(TraceEventType.Verbose, TraceCategory.Assert, "Sending Terminal Speed IS Subnegotiation ({0}).", speed);
         SendData(NegotiationBuffer, 0, length, SocketFlags.None);
         return;
       }

@@ -22,10 +22,10 @@ namespace ComponentPro.Net.Terminal
         public int Timeout { get; set; }
 
         /// <summary>The operation the client's asynchronous work reports through.</summary>
-        internal AsyncOperation c_X3B { get; set; }
+        internal AsyncOperation AsyncOperation { get; set; }
 
         /// <summary>Sets the proxy to connect through.</summary>
-        internal void c_JLU(ProxyBase proxy)
+        internal void SetProxy(ProxyBase proxy)
         {
             _proxy = proxy;
         }

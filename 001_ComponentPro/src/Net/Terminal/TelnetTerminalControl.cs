@@ -78,7 +78,7 @@ namespace ComponentPro.Net.Terminal
         {
             // The state is checked before the arguments, so while a session is open even a null
             // host name reports TelnetException rather than ArgumentNullException.
-            if (c_VQB != ShellSessionState.Disconnected)
+            if (SessionState != ShellSessionState.Disconnected)
             {
                 throw new TelnetException("Already connected to the server.");
             }
@@ -145,7 +145,7 @@ namespace ComponentPro.Net.Terminal
             // on the next attempt.
             _client = new TelnetClient(serverName, serverPort);
             _client.Timeout = _timeout;
-            _client.c_JLU(_proxy);
+            _client.SetProxy(_proxy);
 
             // The flag records whether Attach returned normally. The finally block runs on every
             // path, but only a failed Attach leaves it false, so only a failure discards the
@@ -164,7 +164,7 @@ namespace ComponentPro.Net.Terminal
                 if (!attached)
                 {
                     _client = null;
-                    c_ONF(ShellSessionState.Disconnected);
+                    SetSessionState(ShellSessionState.Disconnected);
                 }
             }
 
@@ -194,7 +194,7 @@ namespace ComponentPro.Net.Terminal
         /// when none is stored here. The setter also passes the value on to any client that exists
         /// at that time.
         /// </summary>
-        internal override AsyncOperation c_BMB
+        internal override AsyncOperation AsyncOperation
         {
             get
             {
@@ -204,7 +204,7 @@ namespace ComponentPro.Net.Terminal
                 }
                 if (_client != null)
                 {
-                    return _client.c_X3B;
+                    return _client.AsyncOperation;
                 }
                 return null;
             }
@@ -216,13 +216,13 @@ namespace ComponentPro.Net.Terminal
                 _asyncOperation = value;
                 if (_client != null)
                 {
-                    _client.c_X3B = value;
+                    _client.AsyncOperation = value;
                 }
             }
         }
 
         /// <summary>
-        /// Dispatcher handed to c_A.c_XMB for background work. methodId must be a value of
+        /// Dispatcher handed to AsyncMethodRunner.Start for background work. methodId must be a value of
         /// AsyncMethod, and args must be in the order the ConnectAsync overloads build them: a
         /// string host name, then a boxed int port. Any other id throws.
         /// </summary>
@@ -313,7 +313,7 @@ namespace ComponentPro.Net.Terminal
 
             // The arguments are boxed into an object array in the order ExecuteAsyncMethod unpacks
             // them: host name first, then port.
-            return c_A.c_XMB(this, callback, userState, ExecuteAsyncMethod,
+            return AsyncMethodRunner.Start(this, callback, userState, ExecuteAsyncMethod,
                 (int) AsyncMethod.Connect, new object[] { serverName, serverPort });
         }
 
@@ -417,7 +417,7 @@ namespace ComponentPro.Net.Terminal
 
             // The port is still validated above even though the default (23) is always within
             // range, because the same call also checks the connection state and the host name.
-            return c_A.c_XMB(this, callback, userState, ExecuteAsyncMethod,
+            return AsyncMethodRunner.Start(this, callback, userState, ExecuteAsyncMethod,
                 (int) AsyncMethod.Connect, new object[] { serverName, DefaultServerPort });
         }
 

@@ -147,7 +147,7 @@ namespace ComponentPro.Net.Terminal
         {
             if (command == null)
                 throw new ArgumentNullException("command");
-            return c_A.c_XMB(this, OnWriteCommandCompleted, null, ExecuteAsyncMethod, 0, new object[] { command });
+            return AsyncMethodRunner.Start(this, OnWriteCommandCompleted, null, ExecuteAsyncMethod, 0, new object[] { command });
         }
 
         private static object ExecuteAsyncMethod(object instance, AsyncOperation asyncOperation, int methodId, params object[] args)

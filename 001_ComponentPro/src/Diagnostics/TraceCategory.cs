@@ -3,7 +3,7 @@ namespace ComponentPro.Diagnostics
     /// <summary>
     /// The categories of trace lines.
     /// </summary>
-    internal enum c_OJ
+    internal enum TraceCategory
     {
         Assert
     }

@@ -14,9 +14,9 @@ namespace ComponentPro.Shell
     /// then runs on a worker thread, and the callback gets an AsyncCompletedEventArgs (Error, UserState)
     /// through an AsyncOperation made on the caller's thread, so a form gets it on its UI thread.
     /// </summary>
-    internal static class c_A
+    internal static class AsyncMethodRunner
     {
-        internal static Task c_XMB(object instance, AsyncCompletedEventHandler callback, object userState,
+        internal static Task Start(object instance, AsyncCompletedEventHandler callback, object userState,
             AsyncMethodExecutor executor, int methodId, object[] args)
         {
             AsyncOperation asyncOperation = AsyncOperationManager.CreateOperation(userState);

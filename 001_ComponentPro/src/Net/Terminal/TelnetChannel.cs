@@ -152,8 +152,8 @@ namespace ComponentPro.Net.Terminal {
     private class WillNegotiation : OptionNegotiation {
       #region Overrides
 
-      public override byte AcceptCommand { get { return 251; } }
-      public override byte RefuseCommand { get { return 252; } }
+      public override byte AcceptCommand { get { return Will; } }
+      public override byte RefuseCommand { get { return Wont; } }
 
       public override string AcceptName { get { return "WILL"; } }
       public override string RefuseName { get { return "WON'T"; } }
@@ -177,8 +177,8 @@ namespace ComponentPro.Net.Terminal {
     private class DoNegotiation : OptionNegotiation {
       #region Overrides
 
-      public override byte AcceptCommand { get { return 253; } }
-      public override byte RefuseCommand { get { return 254; } }
+      public override byte AcceptCommand { get { return Do; } }
+      public override byte RefuseCommand { get { return Dont; } }
 
       public override string AcceptName { get { return "DO"; } }
       public override string RefuseName { get { return "DON'T"; } }

@@ -251,14 +251,14 @@ namespace ComponentPro.Net.Terminal
         }
 
         /// <summary>Parameter i, or def when it is missing or 0.</summary>
-        private int P(int i, int def)
+        private int Parameter(int i, int def)
         {
             return i < _params.Count && _params[i] > 0 ? _params[i] : def;
         }
 
         private void Csi(char c)
         {
-            int n = P(0, 1);
+            int n = Parameter(0, 1);
             switch (c)
             {
                 case 'A': MoveTo(X, Y - n); break;
@@ -270,10 +270,10 @@ namespace ComponentPro.Net.Terminal
                 case 'G':
                 case '`': MoveTo(n - 1, Y); break;
                 case 'H':
-                case 'f': MoveTo(P(1, 1) - 1, n - 1); break;
+                case 'f': MoveTo(Parameter(1, 1) - 1, n - 1); break;
                 case 'd': MoveTo(X, n - 1); break;
                 case 'J':
-                    int mode = P(0, 0);
+                    int mode = Parameter(0, 0);
                     if (mode < 3)
                     {
                         for (int y = 0; y < Rows; y++)
@@ -283,7 +283,7 @@ namespace ComponentPro.Net.Terminal
                             EraseLine(mode);
                     }
                     break;
-                case 'K': EraseLine(P(0, 0)); break;
+                case 'K': EraseLine(Parameter(0, 0)); break;
                 case 'X': Fill(Lines[Y], X, X + n); break;
                 case '@': Shift(n); break;
                 case 'P': Shift(-n); break;
@@ -298,8 +298,8 @@ namespace ComponentPro.Net.Terminal
                 case 'S': Scroll(_top, _bottom, n); break;
                 case 'T': Scroll(_top, _bottom, -n); break;
                 case 'r':
-                    _top = Math.Min(P(0, 1), Rows) - 1;
-                    _bottom = Math.Min(P(1, Rows), Rows) - 1;
+                    _top = Math.Min(Parameter(0, 1), Rows) - 1;
+                    _bottom = Math.Min(Parameter(1, Rows), Rows) - 1;
                     if (_top >= _bottom)
                     {
                         _top = 0;
@@ -321,8 +321,8 @@ namespace ComponentPro.Net.Terminal
                     SetModes(c == 'h');
                     break;
                 case 't':
-                    if (P(0, 0) == 8)
-                        _owner.OnScreenResizeRequested(new ScreenResizeRequestedEventArgs(P(2, Columns), P(1, Rows)));
+                    if (Parameter(0, 0) == 8)
+                        _owner.OnScreenResizeRequested(new ScreenResizeRequestedEventArgs(Parameter(2, Columns), Parameter(1, Rows)));
                     break;
                 case 'b':
                     for (int i = Math.Min(n, Columns * Rows); i > 0; i--)

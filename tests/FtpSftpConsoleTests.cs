@@ -10,7 +10,7 @@ using ComponentPro.Security.Certificates;
 using Xunit;
 
 /// <summary>
-/// The FTP/SFTP console client (005) against the local servers. Each test gets a fresh remote directory
+/// The FTP/SFTP console client against the local servers. Each test gets a fresh remote directory
 /// in the test user's home and a fresh local working directory.
 /// </summary>
 public class FtpSftpConsoleTests : IDisposable

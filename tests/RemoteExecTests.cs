@@ -11,7 +11,7 @@ using SshShellTelnetSamples;
 using Xunit;
 
 /// <summary>
-/// The remote-exec window (part 003), driven through its own handlers against the local sshd. The
+/// The remote-exec window, driven through its own handlers against the local sshd. The
 /// message boxes it shows are closed and their text kept; its other dialogs get Input typed in, then OK.
 /// </summary>
 public class RemoteExecTests

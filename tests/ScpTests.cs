@@ -14,7 +14,7 @@ using ScpDemo;
 using Xunit;
 
 /// <summary>
-/// The SCP window (007) through its own handlers, and its client, against the local sshd. Remote files
+/// The SCP window through its own handlers, and its client, against the local sshd. Remote files
 /// go under ~tester/t-scp.
 /// </summary>
 public class ScpTests : IDisposable

@@ -15,7 +15,7 @@ using Xunit;
 using LoginInfo = SshTerminal::SshShellTelnetSamples.LoginInfo;
 using TerminalWindow = SshTerminal::SshShellTelnetSamples.Main;
 
-/// <summary>The SSH terminal window (009), driven through its own handlers; its dialogs answered as they open.</summary>
+/// <summary>The SSH terminal window, driven through its own handlers; its dialogs answered as they open.</summary>
 public class SshTerminalWindowTests
 {
     private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;

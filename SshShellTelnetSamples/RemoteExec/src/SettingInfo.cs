@@ -5,7 +5,7 @@ namespace SshShellTelnetSamples
     /// </summary>
     public class SettingInfo
     {
-        // The terminal window (009) keeps its own "Timeout", in milliseconds, under the same key.
+        // The terminal window (SshTerminal) keeps its own "Timeout", in milliseconds, under the same key.
         private const string TimeoutName = "RemoteExecTimeout";
 
         /// <summary>

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -19,6 +21,43 @@ static class Local
 
     public static readonly string Dir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../"));
     public static readonly string KeyPath = Path.Combine(Dir, "run/id_rsa");
+
+    // The window tests' work, run in turn by the one UI thread of the whole test run.
+    private static readonly BlockingCollection<Action> UiWork = new BlockingCollection<Action>();
+
+    static Local()
+    {
+        new Thread(() => { foreach (Action work in UiWork.GetConsumingEnumerable()) work(); }) { IsBackground = true }.Start();
+    }
+
+    /// <summary>
+    /// Runs a window test on the UI thread and waits for it; what it throws is thrown here. Under Mono the
+    /// async completions of every form and control reach only the thread that made the first control, and
+    /// xUnit may go on with the next test class on another thread: so each test that makes a form or a
+    /// control does so here.
+    /// </summary>
+    public static void OnUiThread(Action test)
+    {
+        ExceptionDispatchInfo error = null;
+        using (ManualResetEventSlim done = new ManualResetEventSlim())
+        {
+            UiWork.Add(delegate
+            {
+                try
+                {
+                    test();
+                }
+                catch (Exception e)
+                {
+                    error = ExceptionDispatchInfo.Capture(e);
+                }
+                done.Set();
+            });
+            done.Wait();
+        }
+        if (error != null)
+            error.Throw();
+    }
 
     /// <summary>
     /// Runs a program's Main with the console redirected: input typed in, everything it prints returned.

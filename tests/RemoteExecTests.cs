@@ -21,24 +21,27 @@ public class RemoteExecTests
     private RemoteExec _form;
     private string _input;
 
-    /// <summary>Runs a test with the window open on this thread; closes the window after.</summary>
+    /// <summary>Runs a test with the window open on the UI thread; closes the window after.</summary>
     private void Run(Action test)
     {
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-        using (System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 100 })
+        Local.OnUiThread(delegate
         {
-            answer.Tick += AnswerDialogs;
-            answer.Start();
-            Open();
-            try
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            using (System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 100 })
             {
-                test();
+                answer.Tick += AnswerDialogs;
+                answer.Start();
+                Open();
+                try
+                {
+                    test();
+                }
+                finally
+                {
+                    _form.Close();
+                }
             }
-            finally
-            {
-                _form.Close();
-            }
-        }
+        });
     }
 
     private void Open()

@@ -21,7 +21,7 @@ public class ScpTests : IDisposable
 {
     const string Dir = "t-scp";
     readonly string _local = Path.Combine(Path.GetTempPath(), "t-scp-" + Guid.NewGuid().ToString("N"));
-    readonly ScpDemo.Main _form = new ScpDemo.Main();
+    ScpDemo.Main _form;
     // What each dialog the form opened showed: a message box's text, else the dialog's class.
     readonly List<string> _shown = new List<string>();
     // Fills a dialog the form opened and says which button to press.
@@ -29,18 +29,25 @@ public class ScpTests : IDisposable
 
     public ScpTests()
     {
-        Directory.CreateDirectory(Path.Combine(_local, "sub"));
-        Shell("rm -rf " + Dir + "; mkdir " + Dir);
-        Set("_loginSettings", new LoginInfo { Server = Local.Host, Port = 22, UserName = Local.User, Password = Local.Password, PrivateKey = "", ProxyServer = "" });
-        Set("_settings", new SettingInfo { Timeout = 30 });
+        Local.OnUiThread(delegate
+        {
+            _form = new ScpDemo.Main();
+            Directory.CreateDirectory(Path.Combine(_local, "sub"));
+            Shell("rm -rf " + Dir + "; mkdir " + Dir);
+            Set("_loginSettings", new LoginInfo { Server = Local.Host, Port = 22, UserName = Local.User, Password = Local.Password, PrivateKey = "", ProxyServer = "" });
+            Set("_settings", new SettingInfo { Timeout = 30 });
+        });
     }
 
     public void Dispose()
     {
-        Client.Disconnect();
-        _form.Dispose();
-        Directory.Delete(_local, true);
-        Shell("rm -rf " + Dir);
+        Local.OnUiThread(delegate
+        {
+            Client.Disconnect();
+            _form.Dispose();
+            Directory.Delete(_local, true);
+            Shell("rm -rf " + Dir);
+        });
     }
 
     Scp Client { get { return Get<Scp>("client"); } }
@@ -107,230 +114,266 @@ public class ScpTests : IDisposable
     [Fact]
     public void ConnectsWithPasswordLogsAndDisconnectsAndAlwaysAcceptSkipsThePrompt()
     {
-        _answer = dialog =>
+        Local.OnUiThread(delegate
         {
-            foreach (CheckBox always in dialog.Controls.OfType<CheckBox>())
-                always.Checked = true;
-            return DialogResult.OK;
-        };
-        Click("loginToolStripMenuItem_Click");
-        Assert.Equal(new[] { "Login", "UnknownHostKey" }, _shown);
-        Assert.Equal("Disconnect", Menu.Text);
-        Assert.True(Get<TabControl>("tabControl").Enabled);
-        Assert.Contains("Information SCP: Logged in.", Get<RichTextBox>("txtLog").Text);
+            _answer = dialog =>
+            {
+                foreach (CheckBox always in dialog.Controls.OfType<CheckBox>())
+                    always.Checked = true;
+                return DialogResult.OK;
+            };
+            Click("loginToolStripMenuItem_Click");
+            Assert.Equal(new[] { "Login", "UnknownHostKey" }, _shown);
+            Assert.Equal("Disconnect", Menu.Text);
+            Assert.True(Get<TabControl>("tabControl").Enabled);
+            Assert.Contains("Information SCP: Logged in.", Get<RichTextBox>("txtLog").Text);
 
-        Click("loginToolStripMenuItem_Click");
-        Assert.Equal("Connect", Menu.Text);
-        Assert.False(Get<TabControl>("tabControl").Enabled);
+            Click("loginToolStripMenuItem_Click");
+            Assert.Equal("Connect", Menu.Text);
+            Assert.False(Get<TabControl>("tabControl").Enabled);
 
-        Click("loginToolStripMenuItem_Click");
-        Assert.Equal(new[] { "Login", "UnknownHostKey", "Login" }, _shown);
-        Assert.Equal("Disconnect", Menu.Text);
+            Click("loginToolStripMenuItem_Click");
+            Assert.Equal(new[] { "Login", "UnknownHostKey", "Login" }, _shown);
+            Assert.Equal("Disconnect", Menu.Text);
+        });
     }
 
     [Fact]
     public void AnotherHostKeyLaterInTheSessionIsAskedForAgain()
     {
-        Connect();
-        _answer = dialog => DialogResult.Cancel;
-        var other = new HostKeyVerifyingEventArgs("ssh-ed25519 another key");
-        Click("client_HostKeyVerifying", other);
+        Local.OnUiThread(delegate
+        {
+            Connect();
+            _answer = dialog => DialogResult.Cancel;
+            var other = new HostKeyVerifyingEventArgs("ssh-ed25519 another key");
+            Click("client_HostKeyVerifying", other);
 
-        Assert.Equal(new[] { "UnknownHostKey" }, _shown);
-        Assert.False(other.Accept);
+            Assert.Equal(new[] { "UnknownHostKey" }, _shown);
+            Assert.False(other.Accept);
+        });
     }
 
     [Fact]
     public void ConnectsWithTheKeyAndItsPassphrase()
     {
-        Login.PrivateKey = Local.KeyPath;
-        Login.Password = "";
-        _answer = dialog =>
+        Local.OnUiThread(delegate
         {
-            if (dialog.GetType().Name == "PasswordPrompt")
-                dialog.Controls.OfType<TextBox>().Single().Text = Local.KeyPassphrase;
-            return DialogResult.OK;
-        };
-        Click("loginToolStripMenuItem_Click");
-        Assert.Equal(new[] { "Login", "PasswordPrompt", "UnknownHostKey" }, _shown);
-        Assert.Equal("Disconnect", Menu.Text);
+            Login.PrivateKey = Local.KeyPath;
+            Login.Password = "";
+            _answer = dialog =>
+            {
+                if (dialog.GetType().Name == "PasswordPrompt")
+                    dialog.Controls.OfType<TextBox>().Single().Text = Local.KeyPassphrase;
+                return DialogResult.OK;
+            };
+            Click("loginToolStripMenuItem_Click");
+            Assert.Equal(new[] { "Login", "PasswordPrompt", "UnknownHostKey" }, _shown);
+            Assert.Equal("Disconnect", Menu.Text);
+        });
     }
 
     [Fact]
     public void WrongPasswordOrRejectedHostKeyShowsTheErrorAndLeavesTheWindowReadyToRetry()
     {
-        Login.Password = "wrong";
-        Click("loginToolStripMenuItem_Click");
-        Assert.Equal("An error occurred: Permission denied (password).", _shown.Last());
-        Assert.True(Menu.Enabled);
-        Assert.Equal("Connect", Menu.Text);
+        Local.OnUiThread(delegate
+        {
+            Login.Password = "wrong";
+            Click("loginToolStripMenuItem_Click");
+            Assert.Equal("An error occurred: Permission denied (password).", _shown.Last());
+            Assert.True(Menu.Enabled);
+            Assert.Equal("Connect", Menu.Text);
 
-        _shown.Clear();
-        Login.Password = Local.Password;
-        _answer = dialog => dialog is UnknownHostKey ? DialogResult.Cancel : DialogResult.OK;
-        Click("loginToolStripMenuItem_Click");
-        Assert.Equal(new[] { "Login", "UnknownHostKey", "An error occurred: The server's host key was not accepted." }, _shown);
-        Assert.True(Menu.Enabled);
+            _shown.Clear();
+            Login.Password = Local.Password;
+            _answer = dialog => dialog is UnknownHostKey ? DialogResult.Cancel : DialogResult.OK;
+            Click("loginToolStripMenuItem_Click");
+            Assert.Equal(new[] { "Login", "UnknownHostKey", "An error occurred: The server's host key was not accepted." }, _shown);
+            Assert.True(Menu.Enabled);
 
-        _answer = dialog => DialogResult.OK;
-        Connect();
+            _answer = dialog => DialogResult.OK;
+            Connect();
+        });
     }
 
     [Fact]
     public void MakesADirectoryAndReportsOneThatExists()
     {
-        Connect();
-        Get<TextBox>("txtMakeDir").Text = Dir + "/made";
-        Click("btnMakeDir_Click");
-        Assert.Equal("yes\n", Shell("test -d " + Dir + "/made && echo yes"));
-        Assert.Empty(_shown);
+        Local.OnUiThread(delegate
+        {
+            Connect();
+            Get<TextBox>("txtMakeDir").Text = Dir + "/made";
+            Click("btnMakeDir_Click");
+            Assert.Equal("yes\n", Shell("test -d " + Dir + "/made && echo yes"));
+            Assert.Empty(_shown);
 
-        Click("btnMakeDir_Click");
-        Assert.Contains("File exists", _shown.Single());
-        Assert.False(Client.EncounteredFatalError);
-        Assert.True(Get<TabControl>("tabControl").Enabled);
+            Click("btnMakeDir_Click");
+            Assert.Contains("File exists", _shown.Single());
+            Assert.False(Client.EncounteredFatalError);
+            Assert.True(Get<TabControl>("tabControl").Enabled);
+        });
     }
 
     [Fact]
     public void UploadsAndDownloadsAFile()
     {
-        Connect();
-        // The form's file dialogs are bypassed: these are the calls they lead to.
-        Client.UploadFile(MakeLocal("a.txt", "alpha"), FileSystemPath.Combine(Dir, "a.txt"));
-        Assert.Equal("alpha", Shell("cat " + Dir + "/a.txt"));
+        Local.OnUiThread(delegate
+        {
+            Connect();
+            // The form's file dialogs are bypassed: these are the calls they lead to.
+            Client.UploadFile(MakeLocal("a.txt", "alpha"), FileSystemPath.Combine(Dir, "a.txt"));
+            Assert.Equal("alpha", Shell("cat " + Dir + "/a.txt"));
 
-        Client.DownloadFile(Dir + "/a.txt", Path.Combine(_local, "back.txt"));
-        Assert.Equal("alpha", File.ReadAllText(Path.Combine(_local, "back.txt")));
+            Client.DownloadFile(Dir + "/a.txt", Path.Combine(_local, "back.txt"));
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(_local, "back.txt")));
+        });
     }
 
     [Fact]
     public void UploadsADirectoryByPatternSkippingExistingFilesAndLinks()
     {
-        Connect();
-        MakeLocal("a.txt", "alpha");
-        MakeLocal("b.log", "beta");
-        MakeLocal("sub/c.txt", "gamma");
-        Process.Start("ln", "-s a.txt " + Path.Combine(_local, "link.txt")).WaitForExit();
-        Shell("mkdir " + Dir + "/up; echo remote > " + Dir + "/up/a.txt");
-        Get<TextBox>("txtLocalDir").Text = _local;
-        Get<TextBox>("txtRemoteDir").Text = Dir + "/up";
-        Get<TextBox>("txtSearchPattern").Text = "*.txt";
+        Local.OnUiThread(delegate
+        {
+            Connect();
+            MakeLocal("a.txt", "alpha");
+            MakeLocal("b.log", "beta");
+            MakeLocal("sub/c.txt", "gamma");
+            Process.Start("ln", "-s a.txt " + Path.Combine(_local, "link.txt")).WaitForExit();
+            Shell("mkdir " + Dir + "/up; echo remote > " + Dir + "/up/a.txt");
+            Get<TextBox>("txtLocalDir").Text = _local;
+            Get<TextBox>("txtRemoteDir").Text = Dir + "/up";
+            Get<TextBox>("txtSearchPattern").Text = "*.txt";
 
-        Click("btnUploadFiles_Click");
-        Assert.Equal("./a.txt\n", Shell("cd " + Dir + "/up && find . -type f | sort"));
+            Click("btnUploadFiles_Click");
+            Assert.Equal("./a.txt\n", Shell("cd " + Dir + "/up && find . -type f | sort"));
 
-        Get<CheckBox>("chkRecursive").Checked = true;
-        Click("btnUploadFiles_Click");
-        Assert.Equal("./a.txt\n./sub/c.txt\n", Shell("cd " + Dir + "/up && find . -type f | sort"));
-        Assert.Equal("remote\ngamma", Shell("cd " + Dir + "/up && cat a.txt sub/c.txt"));
-        Assert.Empty(_shown);
+            Get<CheckBox>("chkRecursive").Checked = true;
+            Click("btnUploadFiles_Click");
+            Assert.Equal("./a.txt\n./sub/c.txt\n", Shell("cd " + Dir + "/up && find . -type f | sort"));
+            Assert.Equal("remote\ngamma", Shell("cd " + Dir + "/up && cat a.txt sub/c.txt"));
+            Assert.Empty(_shown);
+        });
     }
 
     [Fact]
     public void UploadFilesHonoursOverwriteFollowAndNoEmptyDirectories()
     {
-        Connect();
-        MakeLocal("a.txt", "alpha");
-        Process.Start("ln", "-s a.txt " + Path.Combine(_local, "link.txt")).WaitForExit();
-        Shell("mkdir " + Dir + "/up; echo remote > " + Dir + "/up/a.txt");
+        Local.OnUiThread(delegate
+        {
+            Connect();
+            MakeLocal("a.txt", "alpha");
+            Process.Start("ln", "-s a.txt " + Path.Combine(_local, "link.txt")).WaitForExit();
+            Shell("mkdir " + Dir + "/up; echo remote > " + Dir + "/up/a.txt");
 
-        Client.UploadFiles(_local, Dir + "/up", new TransferOptions(false, RecursionMode.Enabled, false,
-            new NameSearchCondition("*.txt"), FileExistsResolveAction.Overwrite, SymlinksResolveAction.Follow));
-        Assert.Equal("./a.txt\n./link.txt\n", Shell("cd " + Dir + "/up && find . | sort | grep /"));
-        Assert.Equal("alphaalpha", Shell("cd " + Dir + "/up && cat a.txt link.txt"));
+            Client.UploadFiles(_local, Dir + "/up", new TransferOptions(false, RecursionMode.Enabled, false,
+                new NameSearchCondition("*.txt"), FileExistsResolveAction.Overwrite, SymlinksResolveAction.Follow));
+            Assert.Equal("./a.txt\n./link.txt\n", Shell("cd " + Dir + "/up && find . | sort | grep /"));
+            Assert.Equal("alphaalpha", Shell("cd " + Dir + "/up && cat a.txt link.txt"));
+        });
     }
 
     [Fact]
     public void AbortStopsALargeUploadAndKeepsTheConnection()
     {
-        Connect();
-        string big = Path.Combine(_local, "big.bin");
-        using (FileStream file = File.Create(big))
-            file.SetLength(200 << 20);
-        // Pressed while the upload runs: the form's Progress handler pumps the messages.
-        var abort = new System.Windows.Forms.Timer { Interval = 500 };
-        abort.Tick += delegate { abort.Stop(); Click("btnAbort_Click"); };
-        abort.Start();
-        Assert.Throws<OperationCanceledException>(() => Client.UploadFile(big, Dir + "/big.bin"));
-        Assert.False(Client.EncounteredFatalError);
+        Local.OnUiThread(delegate
+        {
+            Connect();
+            string big = Path.Combine(_local, "big.bin");
+            using (FileStream file = File.Create(big))
+                file.SetLength(200 << 20);
+            // Pressed while the upload runs: the form's Progress handler pumps the messages.
+            var abort = new System.Windows.Forms.Timer { Interval = 500 };
+            abort.Tick += delegate { abort.Stop(); Click("btnAbort_Click"); };
+            abort.Start();
+            Assert.Throws<OperationCanceledException>(() => Client.UploadFile(big, Dir + "/big.bin"));
+            Assert.False(Client.EncounteredFatalError);
 
-        Client.UploadFile(MakeLocal("after.txt", "after"), Dir + "/after.txt");
-        Assert.Equal("after", Shell("cat " + Dir + "/after.txt"));
+            Client.UploadFile(MakeLocal("after.txt", "after"), Dir + "/after.txt");
+            Assert.Equal("after", Shell("cat " + Dir + "/after.txt"));
+        });
     }
 
     [Fact]
     public void SettingsApplyAndAreKeptForTheNextRun()
     {
-        SettingInfo savedSettings = SettingInfo.LoadConfig();
-        LoginInfo savedLogin = LoginInfo.LoadConfig();
-        try
+        Local.OnUiThread(delegate
         {
-            _answer = dialog =>
+            SettingInfo savedSettings = SettingInfo.LoadConfig();
+            LoginInfo savedLogin = LoginInfo.LoadConfig();
+            try
             {
-                if (!(dialog is Setting))
+                _answer = dialog =>
+                {
+                    if (!(dialog is Setting))
+                        return DialogResult.OK;
+                    NumericUpDown[] fields = dialog.Controls.OfType<NumericUpDown>().ToArray();
+                    fields[0].Value = 7;
+                    fields[1].Value = 2;
+                    fields[2].Value = 300;
                     return DialogResult.OK;
-                NumericUpDown[] fields = dialog.Controls.OfType<NumericUpDown>().ToArray();
-                fields[0].Value = 7;
-                fields[1].Value = 2;
-                fields[2].Value = 300;
-                return DialogResult.OK;
-            };
-            Click("settingsToolStripMenuItem_Click");
-            Assert.Equal(7000, Client.Timeout);
+                };
+                Click("settingsToolStripMenuItem_Click");
+                Assert.Equal(7000, Client.Timeout);
 
-            Connect();
-            Assert.Equal(2, Client.ReconnectionMaxRetries);
-            Assert.Equal(300, Client.ReconnectionFailureDelay);
+                Connect();
+                Assert.Equal(2, Client.ReconnectionMaxRetries);
+                Assert.Equal(300, Client.ReconnectionFailureDelay);
 
-            typeof(Form).GetMethod("OnClosed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_form, new object[] { EventArgs.Empty });
-            Assert.Equal("Connect", Menu.Text);
-            SettingInfo loaded = SettingInfo.LoadConfig();
-            Assert.Equal(new[] { 7, 2, 300 }, new[] { loaded.Timeout, loaded.ReconnectionMaxRetries, loaded.ReconnectionFailureDelay });
-            Assert.Equal(Local.User, LoginInfo.LoadConfig().UserName);
-        }
-        finally
-        {
-            savedSettings.SaveConfig();
-            savedLogin.SaveConfig();
-        }
+                typeof(Form).GetMethod("OnClosed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_form, new object[] { EventArgs.Empty });
+                Assert.Equal("Connect", Menu.Text);
+                SettingInfo loaded = SettingInfo.LoadConfig();
+                Assert.Equal(new[] { 7, 2, 300 }, new[] { loaded.Timeout, loaded.ReconnectionMaxRetries, loaded.ReconnectionFailureDelay });
+                Assert.Equal(Local.User, LoginInfo.LoadConfig().UserName);
+            }
+            finally
+            {
+                savedSettings.SaveConfig();
+                savedLogin.SaveConfig();
+            }
+        });
     }
 
     [Fact]
     public void EmptyFieldsShowTheirMessages()
     {
-        Get<TextBox>("txtMakeDir").Text = " ";
-        Click("btnMakeDir_Click");
-        Click("btnUploadFiles_Click");
-        Get<TextBox>("txtLocalDir").Text = _local;
-        Get<TextBox>("txtSearchPattern").Text = "";
-        Click("btnUploadFiles_Click");
-        Click("btnDownload_Click");
-        Assert.Equal(new[] { "Directory name cannot be empty", "Local directory path cannot be empty",
-            "Search pattern cannot be empty", "Remote file path cannot be empty" }, _shown);
+        Local.OnUiThread(delegate
+        {
+            Get<TextBox>("txtMakeDir").Text = " ";
+            Click("btnMakeDir_Click");
+            Click("btnUploadFiles_Click");
+            Get<TextBox>("txtLocalDir").Text = _local;
+            Get<TextBox>("txtSearchPattern").Text = "";
+            Click("btnUploadFiles_Click");
+            Click("btnDownload_Click");
+            Assert.Equal(new[] { "Directory name cannot be empty", "Local directory path cannot be empty",
+                "Search pattern cannot be empty", "Remote file path cannot be empty" }, _shown);
+        });
     }
 
     [Fact]
     public void ReconnectsWhenTheConnectionIsLostAndFailsForGoodWhenItCannot()
     {
-        using (var relay = new Relay())
-        using (var scp = new Scp(new System.ComponentModel.Container()) { ReconnectionMaxRetries = 2, ReconnectionFailureDelay = 100 })
+        Local.OnUiThread(delegate
         {
-            int reconnects = 0;
-            scp.Reconnecting += delegate { reconnects++; };
-            scp.Connect(Local.Host, relay.Port);
-            scp.Authenticate(Local.User, Local.Password);
+            using (var relay = new Relay())
+            using (var scp = new Scp(new System.ComponentModel.Container()) { ReconnectionMaxRetries = 2, ReconnectionFailureDelay = 100 })
+            {
+                int reconnects = 0;
+                scp.Reconnecting += delegate { reconnects++; };
+                scp.Connect(Local.Host, relay.Port);
+                scp.Authenticate(Local.User, Local.Password);
 
-            relay.Cut();
-            scp.CreateDirectory(Dir + "/again");
-            Assert.Equal(1, reconnects);
-            Assert.Equal("yes\n", Shell("test -d " + Dir + "/again && echo yes"));
-            Assert.False(scp.EncounteredFatalError);
+                relay.Cut();
+                scp.CreateDirectory(Dir + "/again");
+                Assert.Equal(1, reconnects);
+                Assert.Equal("yes\n", Shell("test -d " + Dir + "/again && echo yes"));
+                Assert.False(scp.EncounteredFatalError);
 
-            relay.Dispose();
-            Assert.ThrowsAny<Exception>(() => scp.CreateDirectory(Dir + "/never"));
-            Assert.Equal(3, reconnects);
-            Assert.True(scp.EncounteredFatalError);
-        }
+                relay.Dispose();
+                Assert.ThrowsAny<Exception>(() => scp.CreateDirectory(Dir + "/never"));
+                Assert.Equal(3, reconnects);
+                Assert.True(scp.EncounteredFatalError);
+            }
+        });
     }
 
     /// <summary>

@@ -117,189 +117,210 @@ public class SshTerminalWindowTests
     [Fact]
     public void PasswordSessionRunsCommandsKeysAndTopAndEndsOnExit()
     {
-        TerminalWindow window = Open(Local.Password, "");
-        SshTerminalControl tc = Terminal(window);
-        tc.TerminalName = "xterm";
-        tc.KeysMode = TerminalKeysMode.UnixCentOS;
-        Call(window, "Connect");
-        Local.Pump(() => Status(window) == "Ready");
-
-        Run(window, "ls --color=always -d /etc", "\n/etc\n");
-        int row = Enumerable.Range(0, tc.Screen.Rows).First(y => TerminalControlTests.Row(tc, y).TrimEnd() == "/etc");
-        Assert.Equal(4, tc.Screen.Lines[row][1].Fore);
-        Run(window, "top", "Tasks:");
-        tc.ConsoleSendText("q");
-        Prompt(tc);
-
-        WhenShown("EnterText", f =>
+        Local.OnUiThread(delegate
         {
-            f.Controls.OfType<TextBox>().First().Text = "echo sent-$((6*7))\n";
-            f.DialogResult = DialogResult.OK;
+            TerminalWindow window = Open(Local.Password, "");
+            SshTerminalControl tc = Terminal(window);
+            tc.TerminalName = "xterm";
+            tc.KeysMode = TerminalKeysMode.UnixCentOS;
+            Call(window, "Connect");
+            Local.Pump(() => Status(window) == "Ready");
+
+            Run(window, "ls --color=always -d /etc", "\n/etc\n");
+            int row = Enumerable.Range(0, tc.Screen.Rows).First(y => TerminalControlTests.Row(tc, y).TrimEnd() == "/etc");
+            Assert.Equal(4, tc.Screen.Lines[row][1].Fore);
+            Run(window, "top", "Tasks:");
+            tc.ConsoleSendText("q");
+            Prompt(tc);
+
+            WhenShown("EnterText", f =>
+            {
+                f.Controls.OfType<TextBox>().First().Text = "echo sent-$((6*7))\n";
+                f.DialogResult = DialogResult.OK;
+            });
+            Click(window, "tsbSendText_Click");
+            Local.Pump(() => TerminalControlTests.Text(tc).Contains("\nsent-42"));
+            WhenShown("PressKey", f =>
+            {
+                f.Controls.OfType<ComboBox>().First().SelectedItem = FunctionKey.Up;
+                f.DialogResult = DialogResult.OK;
+            });
+            Click(window, "tsbPressKey_Click");
+            tc.ConsolePressKey(FunctionKey.Enter);
+            Local.Pump(() => Regex.Matches(TerminalControlTests.Text(tc), "^sent-42$", RegexOptions.Multiline).Count == 2);
+
+            Run(window, "cat -v", "cat -v\n");
+            tc.ConsolePressKey(FunctionKey.F1);
+            tc.ConsolePressKey(FunctionKey.Enter);
+            Local.Pump(() => TerminalControlTests.Text(tc).Contains("\n^[[[A\n"));
+            tc.ConsoleSendText("\u0003");
+            Prompt(tc);
+
+            Run(window, "printf '\\033[8;30;100t'; sleep 1; stty size", "\n30 100\n");
+            Assert.Equal(tc.GetSize(100, 30), tc.Size);
+
+            Run(window, "exit", "Session has been closed.");
+            Local.Pump(() => Status(window) == "Not Connected");
+            Assert.True(((ToolStripButton)Field(window, "tsbLogin")).Visible);
+            window.Close();
         });
-        Click(window, "tsbSendText_Click");
-        Local.Pump(() => TerminalControlTests.Text(tc).Contains("\nsent-42"));
-        WhenShown("PressKey", f =>
-        {
-            f.Controls.OfType<ComboBox>().First().SelectedItem = FunctionKey.Up;
-            f.DialogResult = DialogResult.OK;
-        });
-        Click(window, "tsbPressKey_Click");
-        tc.ConsolePressKey(FunctionKey.Enter);
-        Local.Pump(() => Regex.Matches(TerminalControlTests.Text(tc), "^sent-42$", RegexOptions.Multiline).Count == 2);
-
-        Run(window, "cat -v", "cat -v\n");
-        tc.ConsolePressKey(FunctionKey.F1);
-        tc.ConsolePressKey(FunctionKey.Enter);
-        Local.Pump(() => TerminalControlTests.Text(tc).Contains("\n^[[[A\n"));
-        tc.ConsoleSendText("\u0003");
-        Prompt(tc);
-
-        Run(window, "printf '\\033[8;30;100t'; sleep 1; stty size", "\n30 100\n");
-        Assert.Equal(tc.GetSize(100, 30), tc.Size);
-
-        Run(window, "exit", "Session has been closed.");
-        Local.Pump(() => Status(window) == "Not Connected");
-        Assert.True(((ToolStripButton)Field(window, "tsbLogin")).Visible);
-        window.Close();
     }
 
     [Fact]
     public void KeySessionAsksForThePassphraseAndDisconnects()
     {
-        TerminalWindow window = Open("", Local.KeyPath);
-        WhenShown("PasswordPrompt", f =>
+        Local.OnUiThread(delegate
         {
-            ((TextBox)Field(f, "txtPassword")).Text = Local.KeyPassphrase;
-            f.DialogResult = DialogResult.OK;
-        });
-        Call(window, "Connect");
-        Local.Pump(() => Status(window) == "Ready");
-        Run(window, "whoami", "\n" + Local.User + "\n");
+            TerminalWindow window = Open("", Local.KeyPath);
+            WhenShown("PasswordPrompt", f =>
+            {
+                ((TextBox)Field(f, "txtPassword")).Text = Local.KeyPassphrase;
+                f.DialogResult = DialogResult.OK;
+            });
+            Call(window, "Connect");
+            Local.Pump(() => Status(window) == "Ready");
+            Run(window, "whoami", "\n" + Local.User + "\n");
 
-        Click(window, "tsbLogout_Click");
-        Local.Pump(() => Status(window) == "Not Connected");
-        window.Close();
+            Click(window, "tsbLogout_Click");
+            Local.Pump(() => Status(window) == "Not Connected");
+            window.Close();
+        });
     }
 
     [Fact]
     public void AWrongPasswordIsShownAndTheWindowCanRetry()
     {
-        TerminalWindow window = Open("wrong", "");
-        Func<string> message = NextMessage();
-        Call(window, "Connect");
-        Local.Pump(() => message() != null && Status(window) == "Not Connected");
-        Assert.Contains("Permission denied", message());
-        Assert.True(((ToolStrip)Field(window, "toolbar")).Enabled);
+        Local.OnUiThread(delegate
+        {
+            TerminalWindow window = Open("wrong", "");
+            Func<string> message = NextMessage();
+            Call(window, "Connect");
+            Local.Pump(() => message() != null && Status(window) == "Not Connected");
+            Assert.Contains("Permission denied", message());
+            Assert.True(((ToolStrip)Field(window, "toolbar")).Enabled);
 
-        ((LoginInfo)Field(window, "_loginSettings")).Password = Local.Password;
-        Call(window, "Connect");
-        Local.Pump(() => Status(window) == "Ready");
-        window.Close();
-        Local.Pump(() => !window.Visible);
+            ((LoginInfo)Field(window, "_loginSettings")).Password = Local.Password;
+            Call(window, "Connect");
+            Local.Pump(() => Status(window) == "Ready");
+            window.Close();
+            Local.Pump(() => !window.Visible);
+        });
     }
 
     [Fact]
     public void ADisconnectThatEndsInAnErrorIsShownAndLeavesTheWindowLoggedOut()
     {
-        TerminalWindow window = Open(Local.Password, "");
-        Call(window, "Connect");
-        Local.Pump(() => Status(window) == "Ready");
-        Func<string> message = NextMessage();
-        Call(window, "client_DisconnectCompleted", null, new AsyncCompletedEventArgs(new Exception("link lost"), false, null));
+        Local.OnUiThread(delegate
+        {
+            TerminalWindow window = Open(Local.Password, "");
+            Call(window, "Connect");
+            Local.Pump(() => Status(window) == "Ready");
+            Func<string> message = NextMessage();
+            Call(window, "client_DisconnectCompleted", null, new AsyncCompletedEventArgs(new Exception("link lost"), false, null));
 
-        Assert.Contains("link lost", message());
-        Assert.Equal("Not Connected", Status(window));
-        Assert.True(((ToolStripButton)Field(window, "tsbLogin")).Visible);
-        window.Close();
+            Assert.Contains("link lost", message());
+            Assert.Equal("Not Connected", Status(window));
+            Assert.True(((ToolStripButton)Field(window, "tsbLogin")).Visible);
+            window.Close();
+        });
     }
 
     [Fact]
     public void CancellingThePassphraseClosesTheConnection()
     {
-        TerminalWindow window = Open("", Local.KeyPath);
-        WhenShown("PasswordPrompt", f => f.DialogResult = DialogResult.Cancel);
-        Func<string> message = NextMessage();
-        Call(window, "Connect");
-        Local.Pump(() => message() != null && Status(window) == "Not Connected");
-        Assert.Equal("Password has not been provided\r\nThe connection will be closed", message());
-        window.Close();
+        Local.OnUiThread(delegate
+        {
+            TerminalWindow window = Open("", Local.KeyPath);
+            WhenShown("PasswordPrompt", f => f.DialogResult = DialogResult.Cancel);
+            Func<string> message = NextMessage();
+            Call(window, "Connect");
+            Local.Pump(() => message() != null && Status(window) == "Not Connected");
+            Assert.Equal("Password has not been provided\r\nThe connection will be closed", message());
+            window.Close();
+        });
     }
 
     [Fact]
     public void CaptureAndRecordingWriteTheirFiles()
     {
-        string dir = Path.Combine(Path.GetTempPath(), "t-term-window");
-        Directory.CreateDirectory(dir);
-        TerminalWindow window = Open(Local.Password, "");
-        SshTerminalControl tc = Terminal(window);
-        Call(window, "Connect");
-        Local.Pump(() => Status(window) == "Ready");
-
-        SaveAs((FileDialog)Field(window, "saveAniDialog"), Path.Combine(dir, "session.ans"));
-        Click(window, "tsbStart_Click");
-        Run(window, "echo recorded-$((2+3))", "\nrecorded-5");
-        Click(window, "tsbStop_Click");
-        Assert.Contains("recorded-5\r\n", File.ReadAllText(Path.Combine(dir, "session.ans")));
-
-        SaveFileDialog screen = (SaveFileDialog)Field(window, "saveScreenDialog");
-        foreach (var (index, name) in new[] { (1, "screen.png"), (6, "screen.html"), (7, "screen.ans") })
+        Local.OnUiThread(delegate
         {
-            screen.FilterIndex = index;
-            SaveAs(screen, Path.Combine(dir, name));
-            Click(window, "tsbCapture_Click");
-        }
-        using (Image png = Image.FromFile(Path.Combine(dir, "screen.png")))
-            Assert.Equal(tc.GetSize(tc.Screen.Columns, tc.Screen.Rows), png.Size);
-        Assert.Contains("<pre", File.ReadAllText(Path.Combine(dir, "screen.html")));
-        Assert.Matches("\x1b\\[0;38;5;[0-9]+;48;5;[0-9]+mrecorded-5", File.ReadAllText(Path.Combine(dir, "screen.ans")));
+            string dir = Path.Combine(Path.GetTempPath(), "t-term-window");
+            Directory.CreateDirectory(dir);
+            TerminalWindow window = Open(Local.Password, "");
+            SshTerminalControl tc = Terminal(window);
+            Call(window, "Connect");
+            Local.Pump(() => Status(window) == "Ready");
 
-        Click(window, "tsbLogout_Click");
-        Local.Pump(() => Status(window) == "Not Connected");
-        window.Close();
-        Directory.Delete(dir, true);
+            SaveAs((FileDialog)Field(window, "saveAniDialog"), Path.Combine(dir, "session.ans"));
+            Click(window, "tsbStart_Click");
+            Run(window, "echo recorded-$((2+3))", "\nrecorded-5");
+            Click(window, "tsbStop_Click");
+            Assert.Contains("recorded-5\r\n", File.ReadAllText(Path.Combine(dir, "session.ans")));
+
+            SaveFileDialog screen = (SaveFileDialog)Field(window, "saveScreenDialog");
+            foreach (var (index, name) in new[] { (1, "screen.png"), (6, "screen.html"), (7, "screen.ans") })
+            {
+                screen.FilterIndex = index;
+                SaveAs(screen, Path.Combine(dir, name));
+                Click(window, "tsbCapture_Click");
+            }
+            using (Image png = Image.FromFile(Path.Combine(dir, "screen.png")))
+                Assert.Equal(tc.GetSize(tc.Screen.Columns, tc.Screen.Rows), png.Size);
+            Assert.Contains("<pre", File.ReadAllText(Path.Combine(dir, "screen.html")));
+            Assert.Matches("\x1b\\[0;38;5;[0-9]+;48;5;[0-9]+mrecorded-5", File.ReadAllText(Path.Combine(dir, "screen.ans")));
+
+            Click(window, "tsbLogout_Click");
+            Local.Pump(() => Status(window) == "Not Connected");
+            window.Close();
+            Directory.Delete(dir, true);
+        });
     }
 
     [Fact]
     public void SettingsGoThroughThePagesAndSurviveARestart()
     {
-        TerminalWindow window = Open(Local.Password, "");
-        WhenShown("Config", f =>
+        Local.OnUiThread(delegate
         {
-            object[] pages = (object[])Field(f, "_pages");
-            ((TextBox)Field(pages[0], "txtTerminalName")).Text = "vt220";
-            foreach (var (name, index) in new[] { ("cbxNewLineType", 1), ("cbxCursorKey", 1), ("cbxKeyMode", 5), ("cbxHomeEndKeys", 1),
-                ("cbxBackspaceKey", 1), ("cbxEncoding", 10) })
-                ((ComboBox)Field(pages[0], name)).SelectedIndex = index;
-            ((CheckBox)Field(pages[0], "chkLocalEcho")).Checked = true;
-            ((CheckBox)Field(pages[0], "chkAutoWrap")).Checked = false;
-            ((TextBox)Field(pages[0], "txtTimeout")).Text = "12";
-            foreach (var (name, index) in new[] { ("cbxCursorColor", 9), ("cbxBackColor", 4), ("cbxForeColor", 15) })
-                ((ComboBox)Field(pages[1], name)).SelectedIndex = index;
-            ((RadioButton)Field(pages[1], "rbtCursorBlock")).Checked = true;
-            ((CheckBox)Field(pages[1], "chkAllowCopy")).Checked = false;
-            ((CheckBox)Field(pages[1], "chkAllowPaste")).Checked = true;
-            ((Button)Field(f, "btnOK")).PerformClick();
-        });
-        Click(window, "tsbSettings_Click");
-        const string changed = "vt220 CrLf Application Vt100Plus Rxvt Delete iso-8859-1 True False 12000 9 4 15 Block False True";
-        Assert.Equal(changed, Settings(Terminal(window)));
-        window.Close();
+            TerminalWindow window = Open(Local.Password, "");
+            WhenShown("Config", f =>
+            {
+                object[] pages = (object[])Field(f, "_pages");
+                ((TextBox)Field(pages[0], "txtTerminalName")).Text = "vt220";
+                foreach (var (name, index) in new[] { ("cbxNewLineType", 1), ("cbxCursorKey", 1), ("cbxKeyMode", 5), ("cbxHomeEndKeys", 1),
+                    ("cbxBackspaceKey", 1), ("cbxEncoding", 10) })
+                    ((ComboBox)Field(pages[0], name)).SelectedIndex = index;
+                ((CheckBox)Field(pages[0], "chkLocalEcho")).Checked = true;
+                ((CheckBox)Field(pages[0], "chkAutoWrap")).Checked = false;
+                ((TextBox)Field(pages[0], "txtTimeout")).Text = "12";
+                foreach (var (name, index) in new[] { ("cbxCursorColor", 9), ("cbxBackColor", 4), ("cbxForeColor", 15) })
+                    ((ComboBox)Field(pages[1], name)).SelectedIndex = index;
+                ((RadioButton)Field(pages[1], "rbtCursorBlock")).Checked = true;
+                ((CheckBox)Field(pages[1], "chkAllowCopy")).Checked = false;
+                ((CheckBox)Field(pages[1], "chkAllowPaste")).Checked = true;
+                ((Button)Field(f, "btnOK")).PerformClick();
+            });
+            Click(window, "tsbSettings_Click");
+            const string changed = "vt220 CrLf Application Vt100Plus Rxvt Delete iso-8859-1 True False 12000 9 4 15 Block False True";
+            Assert.Equal(changed, Settings(Terminal(window)));
+            window.Close();
 
-        window = Open(Local.Password, "");
-        Assert.Equal(changed, Settings(Terminal(window)));
-        Assert.Equal(1252, Terminal(window).Encoding.CodePage);
-        int shownEncoding = -1;
-        WhenShown("Config", f =>
-        {
-            shownEncoding = ((ComboBox)Field(((object[])Field(f, "_pages"))[0], "cbxEncoding")).SelectedIndex;
-            ((Button)Field(f, "btnReset")).PerformClick();
-            ((Button)Field(f, "btnOK")).PerformClick();
+            window = Open(Local.Password, "");
+            Assert.Equal(changed, Settings(Terminal(window)));
+            Assert.Equal(1252, Terminal(window).Encoding.CodePage);
+            int shownEncoding = -1;
+            WhenShown("Config", f =>
+            {
+                shownEncoding = ((ComboBox)Field(((object[])Field(f, "_pages"))[0], "cbxEncoding")).SelectedIndex;
+                ((Button)Field(f, "btnReset")).PerformClick();
+                ((Button)Field(f, "btnOK")).PerformClick();
+            });
+            Click(window, "tsbSettings_Click");
+            Assert.Equal(10, shownEncoding);
+            Assert.Equal("tterm CrLf Application Vt400 Standard ControlH iso-8859-1 False True 30000 10 0 7 Underline True True",
+                Settings(Terminal(window)));
+            window.Close();
         });
-        Click(window, "tsbSettings_Click");
-        Assert.Equal(10, shownEncoding);
-        Assert.Equal("tterm CrLf Application Vt400 Standard ControlH iso-8859-1 False True 30000 10 0 7 Underline True True",
-            Settings(Terminal(window)));
-        window.Close();
     }
 
     private static string Settings(SshTerminalControl tc)

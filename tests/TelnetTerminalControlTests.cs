@@ -39,78 +39,90 @@ public class TelnetTerminalControlTests
     [Fact]
     public void LogsInRunsACommandInColourFollowsAResizeAndClosesOnExit()
     {
-        using (TelnetTerminalControl tc = Create())
+        Local.OnUiThread(delegate
         {
-            ShellSessionState state = ShellSessionState.Disconnected;
-            tc.StateChanged += (sender, e) => state = e.State;
-            tc.Connect(Local.Host);
-            LogIn(tc);
+            using (TelnetTerminalControl tc = Create())
+            {
+                ShellSessionState state = ShellSessionState.Disconnected;
+                tc.StateChanged += (sender, e) => state = e.State;
+                tc.Connect(Local.Host);
+                LogIn(tc);
 
-            tc.ConsoleSendText("ls --color=always -d /etc; stty size\n");
-            WaitFor(tc, "\n24 80\n");
-            int row = Array.FindIndex(TerminalControlTests.Text(tc).Split('\n'), line => line == "/etc");
-            Assert.NotEqual(7, tc.Screen.Lines[row][0].Fore);
+                tc.ConsoleSendText("ls --color=always -d /etc; stty size\n");
+                WaitFor(tc, "\n24 80\n");
+                int row = Array.FindIndex(TerminalControlTests.Text(tc).Split('\n'), line => line == "/etc");
+                Assert.NotEqual(7, tc.Screen.Lines[row][0].Fore);
 
-            tc.Size = tc.GetSize(100, 30);
-            tc.ConsoleSendText("stty size\n");
-            WaitFor(tc, "\n30 100\n");
+                tc.Size = tc.GetSize(100, 30);
+                tc.ConsoleSendText("stty size\n");
+                WaitFor(tc, "\n30 100\n");
 
-            tc.ConsoleSendText("exit\n");
-            Local.Pump(() => state == ShellSessionState.Closed);
-        }
+                tc.ConsoleSendText("exit\n");
+                Local.Pump(() => state == ShellSessionState.Closed);
+            }
+        });
     }
 
     [Fact]
     public void ConnectAsyncCompletesAndRefusesASecondConnect()
     {
-        using (TelnetTerminalControl tc = Create())
+        Local.OnUiThread(delegate
         {
-            AsyncCompletedEventArgs completed = null;
-            tc.ConnectCompleted += (sender, e) => completed = e;
-            tc.ConnectAsync(Local.Host, 23, "state");
-            Local.Pump(() => completed != null);
+            using (TelnetTerminalControl tc = Create())
+            {
+                AsyncCompletedEventArgs completed = null;
+                tc.ConnectCompleted += (sender, e) => completed = e;
+                tc.ConnectAsync(Local.Host, 23, "state");
+                Local.Pump(() => completed != null);
 
-            Assert.Null(completed.Error);
-            Assert.Equal("state", completed.UserState);
-            Assert.Equal(23, tc.ServerPort);
-            Assert.Equal("Already connected to the server.",
-                Assert.Throws<TelnetException>(() => tc.Connect(Local.Host)).Message);
-            WaitFor(tc, @"login:\s*$");
-            tc.Disconnect();
-        }
+                Assert.Null(completed.Error);
+                Assert.Equal("state", completed.UserState);
+                Assert.Equal(23, tc.ServerPort);
+                Assert.Equal("Already connected to the server.",
+                    Assert.Throws<TelnetException>(() => tc.Connect(Local.Host)).Message);
+                WaitFor(tc, @"login:\s*$");
+                tc.Disconnect();
+            }
+        });
     }
 
     [Fact]
     public void ARefusedPortIsReportedAsATelnetException()
     {
-        using (TelnetTerminalControl tc = Create())
+        Local.OnUiThread(delegate
         {
-            AsyncCompletedEventArgs completed = null;
-            tc.ConnectCompleted += (sender, e) => completed = e;
-            tc.ConnectAsync(Local.Host, 1);
-            Local.Pump(() => completed != null);
+            using (TelnetTerminalControl tc = Create())
+            {
+                AsyncCompletedEventArgs completed = null;
+                tc.ConnectCompleted += (sender, e) => completed = e;
+                tc.ConnectAsync(Local.Host, 1);
+                Local.Pump(() => completed != null);
 
-            Assert.IsType<TelnetException>(completed.Error);
-            Assert.Equal(23, tc.ServerPort);
-        }
+                Assert.IsType<TelnetException>(completed.Error);
+                Assert.Equal(23, tc.ServerPort);
+            }
+        });
     }
 
     [Fact]
     public void TheArgumentsAndTheTimeoutAreChecked()
     {
-        TelnetTerminalControl tc = new TelnetTerminalControl();
-        Assert.Throws<ArgumentNullException>(() => tc.Connect(null));
-        Assert.Throws<ArgumentException>(() => tc.Connect("   "));
-        Assert.Throws<ArgumentException>(() => tc.Connect("bad host!"));
-        Assert.Throws<ArgumentOutOfRangeException>(() => tc.Connect(Local.Host, 0));
-        Assert.Throws<ArgumentOutOfRangeException>(() => tc.Connect(Local.Host, 65536));
+        Local.OnUiThread(delegate
+        {
+            TelnetTerminalControl tc = new TelnetTerminalControl();
+            Assert.Throws<ArgumentNullException>(() => tc.Connect(null));
+            Assert.Throws<ArgumentException>(() => tc.Connect("   "));
+            Assert.Throws<ArgumentException>(() => tc.Connect("bad host!"));
+            Assert.Throws<ArgumentOutOfRangeException>(() => tc.Connect(Local.Host, 0));
+            Assert.Throws<ArgumentOutOfRangeException>(() => tc.Connect(Local.Host, 65536));
 
-        tc.Timeout = 0;
-        Assert.Equal(-1, tc.Timeout);
-        tc.Timeout = 500;
-        Assert.Equal(1000, tc.Timeout);
-        Assert.Throws<ArgumentOutOfRangeException>(() => tc.Timeout = -2);
-        Assert.Equal(1000, tc.Timeout);
+            tc.Timeout = 0;
+            Assert.Equal(-1, tc.Timeout);
+            tc.Timeout = 500;
+            Assert.Equal(1000, tc.Timeout);
+            Assert.Throws<ArgumentOutOfRangeException>(() => tc.Timeout = -2);
+            Assert.Equal(1000, tc.Timeout);
+        });
     }
 
     [Theory]
@@ -119,12 +131,15 @@ public class TelnetTerminalControlTests
     [InlineData(ProxyType.HttpConnect)]
     public void LogsInThroughEachProxy(ProxyType type)
     {
-        using (TelnetTerminalControl tc = Create())
+        Local.OnUiThread(delegate
         {
-            tc.Proxy = ProxyTests.Proxy(type);
-            tc.Connect(Local.Host);
-            LogIn(tc);
-            tc.Disconnect();
-        }
+            using (TelnetTerminalControl tc = Create())
+            {
+                tc.Proxy = ProxyTests.Proxy(type);
+                tc.Connect(Local.Host);
+                LogIn(tc);
+                tc.Disconnect();
+            }
+        });
     }
 }
